@@ -1,0 +1,25 @@
+/*
+ * Turns JSON text into an object of type T with DataContractJsonSerializer, reading the text as
+ * UTF-16 bytes.
+ */
+namespace LanroVik.Plugins.Helper
+{
+    using System.IO;
+    using System.Runtime.Serialization.Json;
+    using System.Text;
+
+    public static class JsonHelper
+    {
+        public static T Deserialize<T>(string json)
+        {
+            // T needs a public parameterless constructor; the instance serves only to supply its
+            // runtime type to the serializer.
+            T jsonObject = (T)System.Activator.CreateInstance(typeof(T));
+            using (MemoryStream ms = new MemoryStream(Encoding.Unicode.GetBytes(json)))
+            {
+                DataContractJsonSerializer serializer = new DataContractJsonSerializer(jsonObject.GetType());
+                return (T)serializer.ReadObject(ms);
+            }
+        }
+    }
+}
