@@ -7,7 +7,7 @@
 using Microsoft.Xrm.Sdk;
 using System;
 using System.Linq;
-using LanroVik.Plugins.Common.CrmEntity;
+using static LanroVik.Plugins.Common.CrmEntity;
 using LanroVik.Plugins.Helper;
 using LanroVik.Plugins.Common;
 

@@ -4,7 +4,7 @@
  * object type code through a metadata request. It then creates one log record, under the calling
  * user, that holds all three values. Failures are turned into InvalidPluginExecutionException.
  */
-using LanroVik.Plugins.Common.CrmEntity;
+using static LanroVik.Plugins.Common.CrmEntity;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Query;

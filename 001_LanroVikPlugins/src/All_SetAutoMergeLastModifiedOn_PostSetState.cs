@@ -6,7 +6,7 @@
  * the id and that one attribute, so no other field is sent in the update.
  */
 using LanroVik.Plugins.Common;
-using LanroVik.Plugins.Common.CrmEntity;
+using static LanroVik.Plugins.Common.CrmEntity;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Query;

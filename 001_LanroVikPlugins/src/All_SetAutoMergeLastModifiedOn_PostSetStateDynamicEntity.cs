@@ -5,7 +5,7 @@
  * entity the step is registered on.
  */
 using LanroVik.Plugins.Common;
-using LanroVik.Plugins.Common.CrmEntity;
+using static LanroVik.Plugins.Common.CrmEntity;
 using Microsoft.Xrm.Sdk;
 using System;
 using System.Linq;

@@ -8,7 +8,7 @@
  * preservation list before all five lists and the express flag are passed to the merge.
  */
 using LanroVik.Plugins.Common;
-using LanroVik.Plugins.Common.CrmEntity;
+using static LanroVik.Plugins.Common.CrmEntity;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;

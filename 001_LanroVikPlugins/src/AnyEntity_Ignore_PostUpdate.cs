@@ -5,7 +5,7 @@
  * and to supply the tag and rank when the update left them out.
  */
 using LanroVik.Plugins.Common;
-using LanroVik.Plugins.Common.CrmEntity;
+using static LanroVik.Plugins.Common.CrmEntity;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;

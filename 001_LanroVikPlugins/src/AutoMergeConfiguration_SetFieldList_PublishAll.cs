@@ -7,7 +7,7 @@
  */
 using Microsoft.Xrm.Sdk;
 using System;
-using LanroVik.Plugins.Common.CrmEntity;
+using static LanroVik.Plugins.Common.CrmEntity;
 
 namespace LanroVik.Plugins
 {

@@ -10,7 +10,7 @@
 using Microsoft.Xrm.Sdk;
 using System;
 using System.Collections.Generic;
-using LanroVik.Plugins.Common.CrmEntity;
+using static LanroVik.Plugins.Common.CrmEntity;
 
 namespace LanroVik.Plugins
 {

@@ -13,7 +13,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LanroVik.Plugins.Helper;
-using LanroVik.Plugins.Common.CrmEntity;
+using static LanroVik.Plugins.Common.CrmEntity;
 using LanroVik.Plugins.Common;
 
 namespace LanroVik.Plugins

@@ -6,7 +6,7 @@
  * them. Saving a lead whose flag was already true does nothing.
  */
 using LanroVik.Plugins.Common;
-using LanroVik.Plugins.Common.CrmEntity;
+using static LanroVik.Plugins.Common.CrmEntity;
 using Microsoft.Xrm.Sdk;
 using System;
 using System.Linq;

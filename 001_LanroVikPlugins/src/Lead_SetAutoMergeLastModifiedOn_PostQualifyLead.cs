@@ -4,7 +4,7 @@
  * and the copied value is written with a single update. Any failure is raised as a plugin
  * exception.
  */
-using LanroVik.Plugins.Common.CrmEntity;
+using static LanroVik.Plugins.Common.CrmEntity;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Query;

@@ -6,7 +6,7 @@
  * at 1, or that does not touch rank at all, never reaches ReSort.
  */
 using LanroVik.Plugins.Common;
-using LanroVik.Plugins.Common.CrmEntity;
+using static LanroVik.Plugins.Common.CrmEntity;
 using Microsoft.Xrm.Sdk;
 using System;
 using System.Linq;

@@ -18,7 +18,7 @@ using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Metadata;
 using Microsoft.Xrm.Sdk.Query;
 using Microsoft.Crm.Sdk.Messages;
-using CrmEntity;
+using static LanroVik.Plugins.Common.CrmEntity;
 using LanroVik.Plugins.Helper;
 using System.Runtime.Serialization.Json;
 using System.IO;

@@ -10,11 +10,12 @@ namespace LanroVik.Plugins.Common
     {
         #region Properties
 
-        public class Keys
+        public class MessageName
         {
             public const string UpdatingLoserRecordError = "UpdatingLoserRecordError";
             public const string UpdatingWinnerRecordError = "UpdatingWinnerRecordError";
             public const string MergingRequestError = "MergingRequestError";
+            public const string Views = "Views";
         }
 
         public string WebResourceNameUnformatted

@@ -9,7 +9,7 @@
  * filter field-name lists, rebuild the preservation list, reject duplicate configuration records
  * and deactivate listed views.
  */
-using CrmEntity;
+using static LanroVik.Plugins.Common.CrmEntity;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
@@ -1699,7 +1699,7 @@ namespace LanroVik.Plugins.Common
       /// Reads a list of view ids under the key "Views" from ConstantHelper and does nothing when
       /// it is null or empty. It queries system views (SavedQuery) whose id is any of those ids and
       /// whose statecode is 0, and sends a SetStateRequest with state 1 and status -1 for each
-      /// match. The same query is then built for personal views (UserQuery).
+      /// match. The same is then done for personal views (UserQuery).
       /// </summary>
       public void DisableViews()
       {
@@ -1804,6 +1804,7 @@ namespace LanroVik.Plugins.Common
                   State = new OptionSetValue(1),
                   Status = new OptionSetValue(-1)
                };
+               OrganizationService.Execute(_request);
             }
          }
       }

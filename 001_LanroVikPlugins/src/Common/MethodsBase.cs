@@ -103,6 +103,7 @@ namespace LanroVik.Plugins.Common
                 RibbonsAsync = 6,
                 AppendFieldList = 7,
                 AddressBlock3List = 8,
+                EntitiesToWatch = 9,
                 PreversationExclutionFieldList = 10
             }
 
@@ -151,6 +152,16 @@ namespace LanroVik.Plugins.Common
             public string LogicalName = "savedquery";
             public string StateCode = "statecode";
             public string SavedQueryId = "savedqueryid";
+        }
+        public enum UserQueryState
+        {
+            Active = 0,
+            Inactive = 1
+        }
+        public enum SavedQueryState
+        {
+            Active = 0,
+            Inactive = 1
         }
 
         public class CommonValues

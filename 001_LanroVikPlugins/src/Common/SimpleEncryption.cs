@@ -131,6 +131,143 @@ namespace LanroVik.Plugins.Common
         private byte[] initVec;
     }
 
+    // The encryption class.
+    // Use this class to encrypt a plain text into a cipher text that
+    // the Decryptor class turns back.
 
+    internal class Encryptor
+    {
+        //Initializes a new instance of the Encryptor class.
+        public Encryptor(EncryptionAlgorithm algId)
+        {
+            transformer = new EncryptTransformer(algId);
+        }
+
+        // The transformer that provides the encrypting transform.
+        private EncryptTransformer transformer;
+
+        public byte[] Encrypt(byte[] bytesData, byte[] bytesKey)
+        {
+            // Create a stream to save the encrypted data to.
+            using (System.IO.MemoryStream msEncrypted = new System.IO.MemoryStream())
+            {
+                //set the IV 
+                transformer.IV = initVec;
+
+                System.Security.Cryptography.ICryptoTransform cryptoTransform = null;
+                // Get an instance of our cryptographic service provider.
+                transformer.GetCryptoServiceProvider(bytesKey, out cryptoTransform);
+
+                // Create a new CryptoStream that writes the encrypted data to the memory stream.
+                System.Security.Cryptography.CryptoStream csCryptoStream = new System.Security.Cryptography.CryptoStream(
+                            msEncrypted,
+                            cryptoTransform,
+                            System.Security.Cryptography.CryptoStreamMode.Write);
+
+                try
+                {
+                    // Write the plain bytes to the CryptoStream.
+                    csCryptoStream.Write(bytesData, 0, bytesData.Length);
+                }
+                catch (Exception ce)
+                {
+                    throw new InvalidPluginExecutionException("Error while writing plain data to the stream: \n" + ce.Message);
+                }//catch
+
+                finally
+                {
+                    //close off the streams and dispose off the resorces
+                    csCryptoStream.FlushFinalBlock();
+                    csCryptoStream.Close();
+                    cryptoTransform.Dispose();
+                }//finally
+
+                // Return the encrypted bytes.
+                return msEncrypted.ToArray();
+            }//using
+
+        }//Encrypt
+
+        // Used to set the IV
+        public byte[] IV
+        {
+            set { this.initVec = value; }
+        }
+
+        private byte[] initVec;
+    }
+
+    // Provides the decrypting transform of the algorithm it was made with.
+    internal class DecryptTransformer
+    {
+        public DecryptTransformer(EncryptionAlgorithm algId)
+        {
+            algorithmID = algId;
+        }
+
+        private EncryptionAlgorithm algorithmID;
+
+        public void GetCryptoServiceProvider(byte[] bytesKey, out System.Security.Cryptography.ICryptoTransform cryptoTransform)
+        {
+            cryptoTransform = CreateAlgorithm(algorithmID).CreateDecryptor(bytesKey, initVec);
+        }
+
+        // Creates the provider of the given algorithm, in CBC mode.
+        internal static System.Security.Cryptography.SymmetricAlgorithm CreateAlgorithm(EncryptionAlgorithm algId)
+        {
+            System.Security.Cryptography.SymmetricAlgorithm provider;
+            switch (algId)
+            {
+                case EncryptionAlgorithm.Des:
+                    provider = System.Security.Cryptography.DES.Create();
+                    break;
+                case EncryptionAlgorithm.Rc2:
+                    provider = System.Security.Cryptography.RC2.Create();
+                    break;
+                case EncryptionAlgorithm.Rijndael:
+                    provider = System.Security.Cryptography.Rijndael.Create();
+                    break;
+                case EncryptionAlgorithm.TripleDes:
+                    provider = System.Security.Cryptography.TripleDES.Create();
+                    break;
+                default:
+                    throw new InvalidPluginExecutionException("Algorithm ID '" + algId + "' not supported.");
+            }
+            provider.Mode = System.Security.Cryptography.CipherMode.CBC;
+            return provider;
+        }
+
+        // Used to set the IV
+        public byte[] IV
+        {
+            set { this.initVec = value; }
+        }
+
+        private byte[] initVec;
+    }
+
+    // The encrypting twin of DecryptTransformer.
+    internal class EncryptTransformer
+    {
+        public EncryptTransformer(EncryptionAlgorithm algId)
+        {
+            algorithmID = algId;
+        }
+
+        private EncryptionAlgorithm algorithmID;
+
+        public void GetCryptoServiceProvider(byte[] bytesKey, out System.Security.Cryptography.ICryptoTransform cryptoTransform)
+        {
+            cryptoTransform = DecryptTransformer.CreateAlgorithm(algorithmID).CreateEncryptor(bytesKey, initVec);
+        }
+
+        // Used to set the IV
+        public byte[] IV
+        {
+            set { this.initVec = value; }
+        }
+
+        private byte[] initVec;
+    }
 
 }
