@@ -117,7 +117,14 @@ namespace CrmPlatformStub
         public static IPlugin Construct(Type pluginType, string unsecure, string secure)
         {
             var withConfig = pluginType.GetConstructor(new[] { typeof(string), typeof(string) });
-            return (IPlugin)(withConfig != null ? withConfig.Invoke(new object[] { unsecure, secure }) : Activator.CreateInstance(pluginType));
+            try
+            {
+                return (IPlugin)(withConfig != null ? withConfig.Invoke(new object[] { unsecure, secure }) : Activator.CreateInstance(pluginType));
+            }
+            catch (System.Reflection.TargetInvocationException ex)
+            {
+                throw ex.InnerException;
+            }
         }
 
         public StepResult Run(Type pluginType, Step step)
