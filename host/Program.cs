@@ -1,6 +1,7 @@
 // The example that does the host's part: reads one scenario (metadata, records, one step), loads
 // the solution's web resources into the platform stand-in, runs the step and prints the outcome.
-// Usage: mono Host.exe scenario.json
+// A step whose class is a workflow step (a code activity) runs on the record named by entity and
+// id, with inputs as its arguments. Usage: mono Host.exe scenario.json
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -28,6 +29,9 @@ static class Program
         var step = (Dictionary<string, object>)scenario["step"];
         Type type = Directory.GetFiles(folder, "*.dll").Select(Assembly.LoadFrom)
             .Select(a => a.GetType((string)step["class"])).First(t => t != null);
+        if (typeof(System.Activities.CodeActivity).IsAssignableFrom(type))
+            return Report(organization, WorkflowHost.Run(organization, type, new EntityReference(Text(step, "entity"), new Guid(Text(step, "id"))),
+                ((Dictionary<string, object>)step["inputs"]).ToDictionary(i => i.Key, i => Value(i.Value)), Text(step, "organization") ?? "AutoMergeOrg"));
         var run = new Step
         {
             Message = Text(step, "message"),
@@ -43,10 +47,16 @@ static class Program
             foreach (var parameter in (Dictionary<string, object>)step["parameters"])
                 run.Parameters[parameter.Key] = Value(parameter.Value);
 
-        StepResult result = new Pipeline(organization).Run(type, run);
+        return Report(organization, new Pipeline(organization).Run(type, run));
+    }
+
+    static int Report(Organization organization, StepResult result)
+    {
         result.Trace.ForEach(line => Console.WriteLine("trace: " + line));
         Console.WriteLine(result.Error == null ? "OK" : "Error: " + result.Error);
         if (result.Target is Entity) Print("target", (Entity)result.Target);
+        foreach (var output in result.Outputs)
+            Console.WriteLine("output " + output.Key + " = " + Show(output.Value));
         foreach (var change in result.Changes.GroupBy(c => c.Record.Id).Select(g => g.Last()))
         {
             if (change.Kind == "deleted")

@@ -194,6 +194,7 @@ namespace CrmPlatformStub
                 job["name"] = "ExecuteWorkflow";
                 job["messagename"] = "ExecuteWorkflow";
                 job["regardingobjectid"] = regarding.ToEntityReference();
+                job["primaryentitytype"] = regarding.LogicalName;
                 job["workflowactivationid"] = new EntityReference("workflow", workflow.WorkflowId);
                 job["statuscode"] = new OptionSetValue(0);
                 return Response(new ExecuteWorkflowResponse(), "Id", Create(job));

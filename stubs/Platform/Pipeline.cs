@@ -35,6 +35,8 @@ namespace CrmPlatformStub
         public Exception Exception;
         public object Target;
         public List<Change> Changes = new List<Change>();
+        /// <summary>A workflow step's outputs by argument name.</summary>
+        public IDictionary<string, object> Outputs = new Dictionary<string, object>();
     }
 
     public class Tracing : ITracingService
