@@ -9,7 +9,7 @@ static class Harness
     public static Organization NewOrganization()
     {
         var organization = new Organization();
-        organization.ImportWebResources(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WebResources"));
+        organization.ImportWebResources(Path.Combine(Path.GetDirectoryName(typeof(Harness).Assembly.Location), "WebResources"));
         return organization;
     }
 
