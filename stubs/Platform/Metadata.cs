@@ -111,9 +111,6 @@ namespace CrmPlatformStub
             };
             EntityMetadata entity = EntityMetadataOf(referencedEntity);
             Set(entity, "OneToManyRelationships", entity.OneToManyRelationships.Concat(new[] { relationship }).ToArray());
-            EntityMetadata child;
-            if (metadata.TryGetValue(referencingEntity, out child))
-                Set(child, "ManyToOneRelationships", child.ManyToOneRelationships.Concat(new[] { relationship }).ToArray());
         }
 
         public void AddManyToMany(string schemaName, string intersectEntity, string entity1, string attribute1, string entity2, string attribute2)

@@ -266,17 +266,17 @@ namespace CrmPlatformStub
             {
                 var existing = Table(relationship.IntersectEntityName).Values.Where(r =>
                     Equals(r.GetAttributeValue<Guid>(targetColumn), target.Id) && Equals(r.GetAttributeValue<Guid>(relatedColumn), other.Id)).ToList();
-                if (associate && existing.Count == 0)
+                if (!associate)
                 {
-                    var link = new Entity(relationship.IntersectEntityName);
-                    link[targetColumn] = target.Id;
-                    link[relatedColumn] = other.Id;
-                    Create(link);
+                    existing.ForEach(row => Delete(row.LogicalName, row.Id));
+                    continue;
                 }
-                else if (associate)
+                if (existing.Count > 0)
                     throw Fault("Cannot insert duplicate key: the records are already associated");
-                foreach (var row in associate ? new List<Entity>() : existing)
-                    Delete(row.LogicalName, row.Id);
+                var link = new Entity(relationship.IntersectEntityName);
+                link[targetColumn] = target.Id;
+                link[relatedColumn] = other.Id;
+                Create(link);
             }
         }
 

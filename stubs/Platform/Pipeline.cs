@@ -24,7 +24,9 @@ namespace CrmPlatformStub
         public object Target;
         public Dictionary<string, object> Parameters = new Dictionary<string, object>();
         public string OrganizationName = "AutoMergeOrg";
-        public Guid UserId = new Guid("00000000-0000-0000-0000-00000000000a");
+        /// <summary>The calling user when a step names none.</summary>
+        public static readonly Guid DefaultUser = new Guid("00000000-0000-0000-0000-00000000000a");
+        public Guid UserId = DefaultUser;
     }
 
     public class StepResult

@@ -27,7 +27,7 @@ namespace CrmPlatformStub
                 MessageName = "ExecuteWorkflow",
                 PrimaryEntityName = record.LogicalName,
                 PrimaryEntityId = record.Id,
-                UserId = new Step().UserId,
+                UserId = Step.DefaultUser,
                 OrganizationName = organizationName,
                 Stage = 40,
                 Mode = 1,
