@@ -78,11 +78,13 @@ public class RequestTriggerTests : IDisposable
     [Fact]
     public void ASecondOpenWorkflowJobOnTheRecordRefuses()
     {
-        organization.Execute(new Microsoft.Crm.Sdk.Messages.ExecuteWorkflowRequest { EntityId = config, WorkflowId = Guid.NewGuid() });
-        Assert.Null(Trigger(2).Error);
-        organization.Execute(new Microsoft.Crm.Sdk.Messages.ExecuteWorkflowRequest { EntityId = config, WorkflowId = Guid.NewGuid() });
+        var other = (Guid)organization.Execute(new Microsoft.Crm.Sdk.Messages.ExecuteWorkflowRequest { EntityId = config, WorkflowId = Guid.NewGuid() })["Id"];
 
         Assert.Equal("There is another workflow job running on this record.", Trigger(2).Error);
+        Assert.Empty(service.Started);
+
+        organization.SetState(new EntityReference("asyncoperation", other), 3, 30);
+        Assert.Null(Trigger(2).Error);
         Assert.Single(service.Started);
     }
 

@@ -190,16 +190,23 @@ namespace CrmPlatformStub
                 var regarding = tables.Values.SelectMany(t => t.Values).FirstOrDefault(r => r.Id == workflow.EntityId);
                 if (regarding == null)
                     throw Fault("Record " + workflow.EntityId + " Does Not Exist");
-                var job = new Entity("asyncoperation");
-                job["name"] = "ExecuteWorkflow";
-                job["messagename"] = "ExecuteWorkflow";
-                job["regardingobjectid"] = regarding.ToEntityReference();
-                job["primaryentitytype"] = regarding.LogicalName;
+                var job = WorkflowJob(regarding.ToEntityReference(), 0);
                 job["workflowactivationid"] = new EntityReference("workflow", workflow.WorkflowId);
-                job["statuscode"] = new OptionSetValue(0);
                 return Response(new ExecuteWorkflowResponse(), "Id", Create(job));
             }
             throw Fault("The request " + request.RequestName + " is not supported here");
+        }
+
+        /// <summary>An ExecuteWorkflow system job regarding the record, with the given status code.</summary>
+        internal static Entity WorkflowJob(EntityReference regarding, int status)
+        {
+            var job = new Entity("asyncoperation");
+            job["name"] = "ExecuteWorkflow";
+            job["messagename"] = "ExecuteWorkflow";
+            job["regardingobjectid"] = regarding;
+            job["primaryentitytype"] = regarding.LogicalName;
+            job["statuscode"] = new OptionSetValue(status);
+            return job;
         }
 
         static OrganizationResponse Response(OrganizationResponse response, string key, object value)

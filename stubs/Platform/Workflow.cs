@@ -1,5 +1,6 @@
 // Stand-in for the CRM platform's workflow host: runs one custom workflow step (a code activity)
-// on a record, with the workflow context, tracing and service factory the platform hands over.
+// on a record, inside its own ExecuteWorkflow system job, with the workflow context, tracing and
+// service factory the platform hands over.
 using System;
 using System.Activities;
 using System.Collections.Generic;
@@ -39,6 +40,8 @@ namespace CrmPlatformStub
             var tracing = new Tracing();
             var result = new StepResult { Trace = tracing.Lines, Target = record };
             int changesBefore = organization.Changes.Count;
+            // The step runs inside its own system job, in progress (20) until it ends.
+            Guid job = organization.Create(Organization.WorkflowJob(record, 20));
             try
             {
                 var activity = (CodeActivity)Activator.CreateInstance(activityType);
@@ -49,6 +52,7 @@ namespace CrmPlatformStub
                 result.Exception = ex;
                 result.Error = ex.Message;
             }
+            organization.SetState(new EntityReference("asyncoperation", job), 3, result.Error == null ? 30 : 31);
             result.Changes = organization.Changes.Skip(changesBefore).ToList();
             return result;
         }
