@@ -140,53 +140,19 @@ namespace LanroVik.Plugins.Common
         //Initializes a new instance of the Encryptor class.
         public Encryptor(EncryptionAlgorithm algId)
         {
-            transformer = new EncryptTransformer(algId);
+            algorithmID = algId;
         }
 
-        // The transformer that provides the encrypting transform.
-        private EncryptTransformer transformer;
+        private EncryptionAlgorithm algorithmID;
 
         public byte[] Encrypt(byte[] bytesData, byte[] bytesKey)
         {
-            // Create a stream to save the encrypted data to.
-            using (System.IO.MemoryStream msEncrypted = new System.IO.MemoryStream())
+            // The same algorithm and mode as the decrypting transform, run the other way.
+            using (System.Security.Cryptography.ICryptoTransform cryptoTransform = DecryptTransformer.CreateAlgorithm(algorithmID).CreateEncryptor(bytesKey, initVec))
             {
-                //set the IV 
-                transformer.IV = initVec;
-
-                System.Security.Cryptography.ICryptoTransform cryptoTransform = null;
-                // Get an instance of our cryptographic service provider.
-                transformer.GetCryptoServiceProvider(bytesKey, out cryptoTransform);
-
-                // Create a new CryptoStream that writes the encrypted data to the memory stream.
-                System.Security.Cryptography.CryptoStream csCryptoStream = new System.Security.Cryptography.CryptoStream(
-                            msEncrypted,
-                            cryptoTransform,
-                            System.Security.Cryptography.CryptoStreamMode.Write);
-
-                try
-                {
-                    // Write the plain bytes to the CryptoStream.
-                    csCryptoStream.Write(bytesData, 0, bytesData.Length);
-                }
-                catch (Exception ce)
-                {
-                    throw new InvalidPluginExecutionException("Error while writing plain data to the stream: \n" + ce.Message);
-                }//catch
-
-                finally
-                {
-                    //close off the streams and dispose off the resorces
-                    csCryptoStream.FlushFinalBlock();
-                    csCryptoStream.Close();
-                    cryptoTransform.Dispose();
-                }//finally
-
-                // Return the encrypted bytes.
-                return msEncrypted.ToArray();
-            }//using
-
-        }//Encrypt
+                return cryptoTransform.TransformFinalBlock(bytesData, 0, bytesData.Length);
+            }
+        }
 
         // Used to set the IV
         public byte[] IV
@@ -246,28 +212,5 @@ namespace LanroVik.Plugins.Common
         private byte[] initVec;
     }
 
-    // The encrypting twin of DecryptTransformer.
-    internal class EncryptTransformer
-    {
-        public EncryptTransformer(EncryptionAlgorithm algId)
-        {
-            algorithmID = algId;
-        }
-
-        private EncryptionAlgorithm algorithmID;
-
-        public void GetCryptoServiceProvider(byte[] bytesKey, out System.Security.Cryptography.ICryptoTransform cryptoTransform)
-        {
-            cryptoTransform = DecryptTransformer.CreateAlgorithm(algorithmID).CreateEncryptor(bytesKey, initVec);
-        }
-
-        // Used to set the IV
-        public byte[] IV
-        {
-            set { this.initVec = value; }
-        }
-
-        private byte[] initVec;
-    }
 
 }
