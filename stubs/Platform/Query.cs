@@ -58,7 +58,7 @@ namespace CrmPlatformStub
             Func<object, int> compare = given => ValueComparer.Instance.Compare(value, As(value, Plain(given)));
             switch (condition.Operator)
             {
-                case ConditionOperator.Equal: return condition.Values.Any(v => compare(v) == 0);
+                case ConditionOperator.Equal:
                 case ConditionOperator.In: return condition.Values.Any(v => compare(v) == 0);
                 case ConditionOperator.NotEqual: return compare(condition.Values[0]) != 0;
                 case ConditionOperator.LessThan: return compare(condition.Values[0]) < 0;
