@@ -137,6 +137,14 @@ public class ConfigurationTests
 
         Assert.Null(Update(organization, preservation, "All").Error);
         Assert.Equal("All", Saved(organization, preservation));
+
+        Guid empty = organization.Config(10, "contact", null);
+        Guid contactPreservation = organization.Config(1, "contact", "lastname");
+        organization.AddEntity("contact", 2);
+        organization.AddAttribute("contact", "lastname", "String");
+        organization.AddAttribute("contact", "firstname", "String");
+        Assert.Null(Update(organization, empty, null).Error);
+        Assert.Equal("firstname,lastname", Saved(organization, contactPreservation));
     }
 
     [Fact]

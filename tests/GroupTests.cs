@@ -33,9 +33,9 @@ public class GroupTests
             "gnb_automergeignore", ignored, "merged", false)).ToArray();
     }
 
-    static StepResult Update(Organization organization, Type plugin, string entity, Guid id, string field, object value)
+    static StepResult Update(Organization organization, Type plugin, string entity, Guid id, string field, object value, bool preImage = true)
     {
-        return new Pipeline(organization).Run(plugin, new Step { Message = "Update", Images = new[] { "PreImage" }, Target = Harness.Record(entity, id, field, value) });
+        return new Pipeline(organization).Run(plugin, new Step { Message = "Update", Images = preImage ? new[] { "PreImage" } : new string[0], Target = Harness.Record(entity, id, field, value) });
     }
 
     static object Field(Organization organization, string entity, Guid id, string field)
@@ -72,6 +72,11 @@ public class GroupTests
         Assert.Null(result.Error);
         Assert.Single(result.Changes);
         Assert.Equal("T1", Field(organization, entity, ignored[2], "gnb_automergetag"));
+
+        Guid[] unregistered = Group(organization, entity, 2);
+        result = Update(organization, plugin, entity, unregistered[0], "gnb_automergeignore", true, preImage: false);
+        Assert.Null(result.Error);
+        Assert.Single(result.Changes);
     }
 
     [Theory, MemberData(nameof(SetPrimaries))]
@@ -96,5 +101,9 @@ public class GroupTests
         Assert.Single(Update(organization, plugin, entity, group[0], "gnb_automergerank", 1).Changes);
         Assert.Single(Update(organization, plugin, entity, group[2], "gnb_automergerank", 2).Changes);
         Assert.Equal(new[] { 1, 2, 2 }, group.Select(id => (int)Field(organization, entity, id, "gnb_automergerank")));
+
+        var withoutImage = Update(organization, plugin, entity, group[2], "gnb_automergerank", 1, preImage: false);
+        Assert.Null(withoutImage.Error);
+        Assert.Single(withoutImage.Changes);
     }
 }

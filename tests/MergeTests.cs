@@ -42,9 +42,9 @@ public class MergeTests
         return organization;
     }
 
-    static Step Trigger(string entity, Guid id, bool trigger = true, string secure = "{\"ChangeRelations\":false}")
+    static Step Trigger(string entity, Guid id, bool trigger = true, string secure = "{\"ChangeRelations\":false}", bool preImage = true)
     {
-        return new Step { Message = "Update", Images = new[] { "PreImage" }, Secure = secure, Target = Harness.Record(entity, id, "gnb_automergetrigger", trigger) };
+        return new Step { Message = "Update", Images = preImage ? new[] { "PreImage" } : new string[0], Secure = secure, Target = Harness.Record(entity, id, "gnb_automergetrigger", trigger) };
     }
 
     [Theory, MemberData(nameof(MergeClasses))]
@@ -68,6 +68,10 @@ public class MergeTests
         var pipeline = new Pipeline(organization);
 
         Assert.Single(pipeline.Run(plugin, Trigger(entity, loser, trigger: false)).Changes);
+        var withoutImage = pipeline.Run(plugin, Trigger(entity, loser, preImage: false));
+        Assert.Null(withoutImage.Error);
+        Assert.Single(withoutImage.Changes);
+        organization.Update(Harness.Record(entity, loser, "gnb_automergetrigger", false));
         organization.Update(Harness.Record(entity, loser, "gnb_automergerank", null));
         Assert.Single(pipeline.Run(plugin, Trigger(entity, loser)).Changes);
         organization.Update(Harness.Record(entity, winner, "gnb_automergetag", null, "gnb_automergetrigger", false));
@@ -154,6 +158,24 @@ public class MergeTests
     }
 
     [Fact]
+    public void AWinnerLookupClearedByAnEarlierLoserIsFilledByALaterOne()
+    {
+        Guid winnerId, loserId;
+        var organization = Group("account", out winnerId, out loserId);
+        Guid parent = organization.Add("account", "name", "Parent");
+        organization.Update(Harness.Record("account", winnerId, "parentaccountid", new EntityReference("account", loserId)));
+        Guid lastId = organization.Add("account", "gnb_automergetag", "T1", "gnb_automergerank", 3, "merged", false, "parentaccountid", new EntityReference("account", parent));
+        var methods = new Methods(organization, new Tracing(), Context(organization, "account", loserId), null);
+        string[] lookups = { "parentaccountid" };
+        Entity winner = methods.FetchMergeWinner(organization.Get("account", loserId), Columns.Concat(lookups).ToArray(), false);
+
+        foreach (Guid loser in new[] { loserId, lastId })
+            methods.MergeEntities(ref winner, organization.Get("account", loser), lookups, new string[0], new string[0], new string[0], new string[0]);
+
+        Assert.Equal(parent, organization.Get("account", winnerId).GetAttributeValue<EntityReference>("parentaccountid").Id);
+    }
+
+    [Fact]
     public void AFailingUpdateCarriesTheMessageAndTheTraceSettingNamesTheField()
     {
         foreach (string trace in new[] { null, "LoserUpdates" })
@@ -184,7 +206,7 @@ public class MergeTests
         organization.AddEntity("new_tag", 10004);
         organization.AddOneToMany("new_item_parts", "new_item", "new_part", "new_itemid");
         organization.AddOneToMany("new_item_notes", "new_item", "new_note", "new_itemid");
-        organization.AddManyToMany("new_item_tag", "new_item_tag", "new_item", "new_itemid", "new_tag", "new_tagid");
+        organization.AddManyToMany("new_item_tag", "new_item_taglink", "new_item", "new_itemid", "new_tag", "new_tagid");
         organization.Add("new_part", "new_itemid", new EntityReference("new_item", loserId));
         organization.Add("new_note", "new_itemid", new EntityReference("new_item", loserId));
         Guid tag = organization.Add("new_tag");
@@ -214,7 +236,7 @@ public class MergeTests
 
         Assert.Equal(winner.Id, Parent(organization, "new_part"));
         Assert.Equal(loser.Id, Parent(organization, "new_note"));
-        Assert.Equal(winner.Id, organization.Rows("new_item_tag").Single()["new_itemid"]);
+        Assert.Equal(winner.Id, organization.Rows("new_item_taglink").Single()["new_itemid"]);
         var job = organization.Rows("asyncoperation").Single();
         Assert.Equal(loser.Id, ((EntityReference)job["regardingobjectid"]).Id);
         Assert.Equal(workflow, ((EntityReference)job["workflowactivationid"]).Id);

@@ -59,7 +59,7 @@ namespace LanroVik.Plugins
                 //image for preimage
                 var entAddr = context.PreEntityImages != null && context.PreEntityImages.Contains(preImageAlias) ? context.PreEntityImages[preImageAlias] : null;
 
-                if (entAddr.Attributes == null) return;
+                if (entAddr == null || entAddr.Attributes == null) return;
 
                 IOrganizationServiceFactory factory = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
                 // The service runs as the user who made the update, so its reads and the work done

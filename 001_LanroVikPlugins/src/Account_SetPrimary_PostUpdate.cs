@@ -33,7 +33,7 @@ namespace LanroVik.Plugins
                 //image for preimage
                 var entAddr = context.PreEntityImages != null && context.PreEntityImages.Contains(preImageAlias) ? context.PreEntityImages[preImageAlias] : null;
 
-                if (entAddr.Attributes == null) return;
+                if (entAddr == null || entAddr.Attributes == null) return;
 
                 IOrganizationServiceFactory factory = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
                 IOrganizationService service = factory.CreateOrganizationService(context.UserId);

@@ -67,7 +67,7 @@ namespace LanroVik.Plugins
 					// expanded; any other list type is saved untouched.
 					if (listType.Value != 1 && listType.Value != 2 && listType.Value != 3 && listType.Value != 8) return;
 
-					string fieldList = autoMergeConfiguration.GetAttributeValue<string>(entityConfiguration.FieldList);
+					string fieldList = autoMergeConfiguration.GetAttributeValue<string>(entityConfiguration.FieldList) ?? string.Empty;
 
 					AutoMergeConfigurationBusiness business = new AutoMergeConfigurationBusiness(service);
 

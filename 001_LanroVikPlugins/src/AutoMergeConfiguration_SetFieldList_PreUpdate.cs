@@ -80,7 +80,7 @@ namespace LanroVik.Plugins
 					// list.
 					if (listType.Value != 1 && listType.Value != 2 && listType.Value != 10 && listType.Value != 3 && listType.Value != 8) return;
 
-					string fieldList = autoMergeConfiguration.GetAttributeValue<string>(entityConfiguration.FieldList);
+					string fieldList = autoMergeConfiguration.GetAttributeValue<string>(entityConfiguration.FieldList) ?? string.Empty;
 
 
 					AutoMergeConfigurationBusiness business = new AutoMergeConfigurationBusiness(service);

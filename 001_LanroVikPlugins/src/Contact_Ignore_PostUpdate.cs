@@ -25,7 +25,7 @@ namespace LanroVik.Plugins
                 if (!(context.Depth == 1))
                     return;
                 var preImageEntity = (context.PreEntityImages != null && context.PreEntityImages.Contains(preImageAlias)) ? context.PreEntityImages[preImageAlias] : null;
-                if (preImageEntity.Attributes == null)
+                if (preImageEntity == null || preImageEntity.Attributes == null)
                     return;
                 IOrganizationServiceFactory serviceFactory = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
                 IOrganizationService service = serviceFactory.CreateOrganizationService(context.UserId);

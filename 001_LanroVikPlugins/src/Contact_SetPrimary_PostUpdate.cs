@@ -23,7 +23,7 @@ namespace LanroVik.Plugins
                     return;
                 var preImageEntity = (context.PreEntityImages != null && context.PreEntityImages.Contains(preImageAlias)) ? context.PreEntityImages[preImageAlias] : null;
 
-                if (preImageEntity.Attributes == null)
+                if (preImageEntity == null || preImageEntity.Attributes == null)
                     return;
 
                 IOrganizationServiceFactory serviceFactory = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));

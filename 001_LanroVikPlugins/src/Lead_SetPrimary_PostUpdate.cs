@@ -38,7 +38,7 @@ namespace LanroVik.Plugins
                 // The snapshot is null when no image is registered under the alias.
                 Entity preImageEntity = (context.PreEntityImages != null && context.PreEntityImages.Contains(preImageAlias)) ? context.PreEntityImages[preImageAlias] : null;
 
-                if (preImageEntity.Attributes == null)
+                if (preImageEntity == null || preImageEntity.Attributes == null)
                     return;
 
                 // Obtain the organization service reference which you will need for

@@ -262,8 +262,7 @@ namespace CrmPlatformStub
         void Link(EntityReference target, string relationshipName, EntityReferenceCollection related, bool associate)
         {
             var relationship = metadata.Values.SelectMany(m => m.ManyToManyRelationships).FirstOrDefault(r =>
-                string.Equals(r.SchemaName, relationshipName, StringComparison.OrdinalIgnoreCase) ||
-                string.Equals(r.IntersectEntityName, relationshipName, StringComparison.OrdinalIgnoreCase));
+                string.Equals(r.SchemaName, relationshipName, StringComparison.OrdinalIgnoreCase));
             if (relationship == null)
                 throw Fault("Relationship " + relationshipName + " does not exist");
             bool targetIsFirst = string.Equals(target.LogicalName, relationship.Entity1LogicalName, StringComparison.OrdinalIgnoreCase);

@@ -27,14 +27,14 @@ namespace LanroVik.Plugins.Business
             // A null or empty list passes without any metadata call.
             if (string.IsNullOrEmpty(fieldList)) return;
             // Table KeyFields
-            List<string> fieldsListToCheck = fieldList.Split(',').ToList();
+            List<string> fieldsListToCheck = fieldList.Replace(" ", "").Split(',').ToList();
             // Table Actual Keys
             List<string> keysList = GetKeys(entityName);
             if (keysList.Count == 0) return;
             foreach (string field in fieldsListToCheck)
             {
-                // The match is exact and case-sensitive, and names are not trimmed, so "name,
-                // email" checks " email" with its leading space.
+                // The match is exact and case-sensitive; spaces are removed first, as the merge
+                // does when it reads the list, so "name, email" checks "email".
                 if (keysList.Contains(field))
                     throw new InvalidPluginExecutionException($"{field} is not allowed because it was created as an Alternative Key.");
             }

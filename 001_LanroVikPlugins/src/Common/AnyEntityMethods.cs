@@ -474,7 +474,7 @@ namespace LanroVik.Plugins.Common
                 // gives Guid.Empty.
                 returnList.Add(new ManyToManyRecord()
                 {
-                    RelationshipName = manyToMany.IntersectEntityName,
+                    RelationshipName = manyToMany.SchemaName,
                     Record = new EntityReference(entityName, item.GetAttributeValue<Guid>(updateField)),
                     Loser = loser,
                     Winner = winner
@@ -499,9 +499,8 @@ namespace LanroVik.Plugins.Common
         }
 
         /// <summary>
-        /// Moves one link from loser to winner, handling failure by ErrorActions. The intersect
-        /// entity name stored in RelationshipName is passed as the relationship name to both
-        /// requests.
+        /// Moves one link from loser to winner, handling failure by ErrorActions. The relationship
+        /// schema name stored in RelationshipName is passed to both requests.
         /// </summary>
         public void UpdateManyToManyRecord(ManyToManyRecord manyToManyRecord)
         {
@@ -1812,9 +1811,9 @@ namespace LanroVik.Plugins.Common
             // A null record, or a field missing on either record, counts as different.
             if (!entity1.Contains(fieldName) || !entity2.Contains(fieldName)) return returnValue;
 
-            // The type of the first record's value chooses the comparison; a type not listed below
-            // keeps the answer true.
-            Type valueType = entity1[fieldName].GetType();
+            // The type of the first record's value chooses the comparison; a null value or a type
+            // not listed below keeps the answer true.
+            Type valueType = entity1[fieldName]?.GetType();
             if (valueType == typeof(string))
             {
                 if (entity1.GetAttributeValue<string>(fieldName) == entity2.GetAttributeValue<string>(fieldName)) returnValue = false;

@@ -113,7 +113,7 @@ namespace LanroVik.Plugins.Common
          else
          {
             // Express mode requires AutoMergeExpressTag to be present on the caller.
-            if (!callerRecord.Attributes.Contains(autoMergeFields.AutoMergeExpressTag) || (callerRecord.Attributes.Contains(autoMergeFields.AutoMergeTag) && String.IsNullOrEmpty(callerRecord.GetAttributeValue<string>(autoMergeFields.AutoMergeExpressTag))))
+            if (!callerRecord.Attributes.Contains(autoMergeFields.AutoMergeExpressTag) || (callerRecord.Attributes.Contains(autoMergeFields.AutoMergeExpressTag) && String.IsNullOrEmpty(callerRecord.GetAttributeValue<string>(autoMergeFields.AutoMergeExpressTag))))
                return;
          }
 
@@ -1532,7 +1532,7 @@ namespace LanroVik.Plugins.Common
       /// Defaults to true, so a null entity, a field missing on either side, or a type not listed
       /// below counts as different and leads to overwriting. For the listed types it reports false
       /// when the two typed values compare equal with ==. The type of entity1's value decides the
-      /// comparison, so that value must be non-null.
+      /// comparison; a null value there also counts as different.
       /// </summary>
       public bool ThereIsDifference(Entity entity1, Entity entity2, string fieldName)
       {
@@ -1541,7 +1541,7 @@ namespace LanroVik.Plugins.Common
             return isDifference;
          if (!entity1.Contains(fieldName) || !entity2.Contains(fieldName))
             return isDifference;
-         var type = entity1[fieldName].GetType();
+         var type = entity1[fieldName]?.GetType();
          if (type == typeof(string))
          {
             if (entity1.GetAttributeValue<string>(fieldName) == entity2.GetAttributeValue<string>(fieldName))
