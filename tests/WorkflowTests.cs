@@ -70,6 +70,9 @@ public class RequestTriggerTests : IDisposable
     [Fact]
     public void TooFewRowsPassWithNoCallAndNoStamp()
     {
+        organization.Add("usersettings", "systemuserid", Step.DefaultUser, "timezonebias", -120);
+        organization.Add("account", "name", "Before", "createdon", lastTrigger.AddMinutes(-30));
+
         Assert.Null(Trigger(3).Error);
         Assert.Empty(service.Started);
         Assert.Equal(lastTrigger, Stamped());

@@ -28,7 +28,11 @@ namespace CrmPlatformStub
         /// <summary>Every create, update and delete, in order.</summary>
         public List<Change> Changes = new List<Change>();
 
-        public IOrganizationService CreateOrganizationService(Guid? userId) { return this; }
+        /// <summary>The user whose service calls this is; FetchXML dates without a zone are read in that user's time zone.</summary>
+        Guid caller = Step.DefaultUser;
+        int localBias;
+
+        public IOrganizationService CreateOrganizationService(Guid? userId) { caller = userId ?? Step.DefaultUser; return this; }
 
         public static FaultException<OrganizationServiceFault> Fault(string message)
         {
@@ -118,6 +122,9 @@ namespace CrmPlatformStub
             var fetch = query as FetchExpression;
             if (fetch != null)
                 query = FetchXml.ToQuery(fetch.Query);
+            // The caller's usersettings timezonebias, in minutes: UTC = local time + bias.
+            Entity settings = Table("usersettings").Values.FirstOrDefault(r => r.GetAttributeValue<Guid>("systemuserid") == caller);
+            localBias = fetch != null && settings != null ? settings.GetAttributeValue<int>("timezonebias") : 0;
             var expression = query as QueryExpression;
             if (expression == null)
                 throw Fault("Unsupported query type " + query.GetType().Name);

@@ -81,14 +81,18 @@ namespace CrmPlatformStub
         }
 
         /// <summary>A given value read in the type of the stored one, e.g. a Guid's text against an id.</summary>
-        static object As(object stored, object given)
+        object As(object stored, object given)
         {
             if (given == null || given.GetType() == stored.GetType()) return given;
             string text = Convert.ToString(given, CultureInfo.InvariantCulture);
             if (stored is Guid) return Guid.Parse(text);
             if (stored is decimal) return decimal.Parse(text, CultureInfo.InvariantCulture);
             if (stored is bool) return text == "1" || string.Equals(text, "true", StringComparison.OrdinalIgnoreCase);
-            if (stored is DateTime) return DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
+            if (stored is DateTime)
+            {
+                DateTime date = DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+                return date.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(date.AddMinutes(localBias), DateTimeKind.Utc) : date.ToUniversalTime();
+            }
             return text;
         }
 

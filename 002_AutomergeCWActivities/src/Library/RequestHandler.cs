@@ -130,8 +130,9 @@ namespace AutomergeCWActivities.Library
                 defaultDate = date;
             }
             // The invariant culture keeps digits and separators fixed whatever the server locale;
-            // seconds are dropped, so the filter works at minute precision.
-            return defaultDate.ToString("yyyy-MM-ddTHH:mm", CultureInfo.InvariantCulture);
+            // seconds are dropped, so the filter works at minute precision. The stamp is UTC, and
+            // the Z suffix keeps it from being read in the user's time zone.
+            return defaultDate.ToString("yyyy-MM-ddTHH:mm'Z'", CultureInfo.InvariantCulture);
         }
 
         public bool IsAnySessionOnActive(Guid recordId)
