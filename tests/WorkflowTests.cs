@@ -168,8 +168,10 @@ public class OptionSetRemovalTests
         Assert.Null(Value(tagged, "industrycode"));
         Assert.Equal(8, Value(untagged, "industrycode"));
 
-        Assert.Equal(new[] { "Illegal Values Cleared", "List of optionsets and total number of records which had illegal values", "Industry - 1", "Status Reason - 1" }, Run(2));
-        Assert.Equal(new object[] { null, null, 2, 9, 9, 2 }, new[] { Value(untagged, "industrycode"), Value(untagged, "statuscode"), Value(legal, "industrycode"),
+        organization.PageSize = 1;
+        Guid second = organization.Add("account", "industrycode", new OptionSetValue(6));
+        Assert.Equal(new[] { "Illegal Values Cleared", "List of optionsets and total number of records which had illegal values", "Industry - 2", "Status Reason - 1" }, Run(2));
+        Assert.Equal(new object[] { null, null, null, 2, 9, 9, 2 }, new[] { Value(untagged, "industrycode"), Value(second, "industrycode"), Value(untagged, "statuscode"), Value(legal, "industrycode"),
             Value(inactive, "industrycode"), Value(tagged, "new_fixedcode"), Value(inactive, "statuscode") });
         Assert.Equal(new[] { "There is no record to list" }, Run(1));
     }

@@ -12,6 +12,9 @@ namespace CrmPlatformStub
 {
     public partial class Organization
     {
+        /// <summary>The most rows one RetrieveMultiple returns, the server's page size.</summary>
+        public int PageSize = 5000;
+
         EntityCollection Run(QueryExpression query)
         {
             IEnumerable<Entity> rows = Table(query.EntityName).Values.Where(r => Matches(r, query.Criteria));
@@ -30,13 +33,12 @@ namespace CrmPlatformStub
             var result = new EntityCollection { EntityName = query.EntityName };
             var page = query.PageInfo;
             int total = found.Count;
-            if (page != null && page.Count > 0)
-            {
-                int number = Math.Max(page.PageNumber, 1);
-                result.MoreRecords = total > number * page.Count;
-                result.PagingCookie = "<cookie page=\"" + number + "\" />";
-                found = found.Skip((number - 1) * page.Count).Take(page.Count).ToList();
-            }
+            // A query that names no page size gets the server's page of PageSize rows.
+            int size = page != null && page.Count > 0 ? page.Count : PageSize;
+            int number = page != null ? Math.Max(page.PageNumber, 1) : 1;
+            result.MoreRecords = total > number * size;
+            result.PagingCookie = "<cookie page=\"" + number + "\" />";
+            found = found.Skip((number - 1) * size).Take(size).ToList();
             if (page != null && page.ReturnTotalRecordCount)
                 result.TotalRecordCount = total;
             result.Entities.AddRange(found.Select(r => Copy(r, query.ColumnSet)));

@@ -735,9 +735,8 @@ namespace CustomerWorkflows.Library
             PagingInfo pagingInfo = new PagingInfo();
             pagingInfo.ReturnTotalRecordCount = true;
             queryExpression.PageInfo = pagingInfo;
-            // A single request is made, with no further page requests, so the list holds only what
-            // this one response carries.
-            EntityCollection ec = service.RetrieveMultiple(queryExpression);
+            // Every page is requested, so the list holds all matching records.
+            EntityCollection ec = RetrieveAllPages(queryExpression);
             // ToList copies the entities into a list that the caller passes to
             // RemoveIllegalValues.
             if (ec != null && ec.Entities != null && ec.Entities.Count > 0)
@@ -746,6 +745,25 @@ namespace CustomerWorkflows.Library
             return null;
         }
 
+
+        /// <summary>
+        /// Runs the query from its first page and follows the paging cookie while the server
+        /// reports more records, adding every page's entities to the first page's collection.
+        /// </summary>
+        private EntityCollection RetrieveAllPages(QueryExpression queryExpression)
+        {
+            queryExpression.PageInfo.PageNumber = 1;
+            EntityCollection ec = service.RetrieveMultiple(queryExpression);
+            EntityCollection page = ec;
+            while (page != null && page.MoreRecords)
+            {
+                queryExpression.PageInfo.PageNumber++;
+                queryExpression.PageInfo.PagingCookie = page.PagingCookie;
+                page = service.RetrieveMultiple(queryExpression);
+                ec.Entities.AddRange(page.Entities);
+            }
+            return ec;
+        }
 
         /// <summary>
         /// Prints a label line and then blanks this attribute on each record through separate
@@ -822,7 +840,7 @@ namespace CustomerWorkflows.Library
             PagingInfo pagingInfo = new PagingInfo();
             pagingInfo.ReturnTotalRecordCount = true;
             queryExpression.PageInfo = pagingInfo;
-            EntityCollection ec = service.RetrieveMultiple(queryExpression);
+            EntityCollection ec = RetrieveAllPages(queryExpression);
             if (ec != null && ec.Entities != null && ec.Entities.Count > 0)
                 return ec.Entities.ToList();
             return null;
@@ -893,7 +911,7 @@ namespace CustomerWorkflows.Library
             PagingInfo pagingInfo = new PagingInfo();
             pagingInfo.ReturnTotalRecordCount = true;
             queryExpression.PageInfo = pagingInfo;
-            EntityCollection ec = service.RetrieveMultiple(queryExpression);
+            EntityCollection ec = RetrieveAllPages(queryExpression);
             if (ec != null && ec.Entities != null && ec.Entities.Count > 0)
                 return ec.Entities.ToList();
             return null;

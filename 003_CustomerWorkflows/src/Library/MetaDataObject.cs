@@ -27,7 +27,7 @@ namespace CustomerWorkflows.Library
             public class Fields
             {
                 public const string SystemUserId = "systemuserid";
-                public const string TimeZoneCode = "timezoneCcde";
+                public const string TimeZoneCode = "timezonecode";
                 public const string UILanguageId = "uilanguageid";
             }
         }
