@@ -28,8 +28,9 @@ namespace CrmPlatformStub
         /// <summary>Every create, update and delete, in order.</summary>
         public List<Change> Changes = new List<Change>();
 
-        /// <summary>The user whose service calls this is; FetchXML dates without a zone are read in that user's time zone.</summary>
+        /// <summary>The user the last service was created for; FetchXML dates without a zone are read in that user's time zone.</summary>
         Guid caller = Step.DefaultUser;
+        /// <summary>The running FetchXML query's time zone bias in minutes (UTC = local time + bias); 0 for other queries.</summary>
         int localBias;
 
         public IOrganizationService CreateOrganizationService(Guid? userId) { caller = userId ?? Step.DefaultUser; return this; }
@@ -120,11 +121,13 @@ namespace CrmPlatformStub
         public EntityCollection RetrieveMultiple(QueryBase query)
         {
             var fetch = query as FetchExpression;
+            localBias = 0;
             if (fetch != null)
+            {
                 query = FetchXml.ToQuery(fetch.Query);
-            // The caller's usersettings timezonebias, in minutes: UTC = local time + bias.
-            Entity settings = Table("usersettings").Values.FirstOrDefault(r => r.GetAttributeValue<Guid>("systemuserid") == caller);
-            localBias = fetch != null && settings != null ? settings.GetAttributeValue<int>("timezonebias") : 0;
+                Entity settings = Table("usersettings").Values.FirstOrDefault(r => r.GetAttributeValue<Guid>("systemuserid") == caller);
+                localBias = settings != null ? settings.GetAttributeValue<int>("timezonebias") : 0;
+            }
             var expression = query as QueryExpression;
             if (expression == null)
                 throw Fault("Unsupported query type " + query.GetType().Name);
