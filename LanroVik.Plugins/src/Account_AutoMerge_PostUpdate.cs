@@ -57,9 +57,9 @@ namespace LanroVik.Plugins
                 if (context.Depth > 2)
                     return;
                 //image for preimage
-                var entAddr = context.PreEntityImages != null && context.PreEntityImages.Contains(preImageAlias) ? context.PreEntityImages[preImageAlias] : null;
+                var preImageEntity = context.PreEntityImages != null && context.PreEntityImages.Contains(preImageAlias) ? context.PreEntityImages[preImageAlias] : null;
 
-                if (entAddr == null || entAddr.Attributes == null) return;
+                if (preImageEntity == null || preImageEntity.Attributes == null) return;
 
                 IOrganizationServiceFactory factory = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
                 // The service runs as the user who made the update, so its reads and the work done
@@ -77,37 +77,37 @@ namespace LanroVik.Plugins
                     // Each of these blocks copies a merge attribute from the pre-image only when
                     // the update did not carry it, so a Target value wins over the old one, even
                     // when that value is null.
-                    if (!target.Attributes.Contains(fields.AutoMergeTag) && entAddr.Attributes.Contains(fields.AutoMergeTag) && entAddr.Attributes[fields.AutoMergeTag] != null)
+                    if (!target.Attributes.Contains(fields.AutoMergeTag) && preImageEntity.Attributes.Contains(fields.AutoMergeTag) && preImageEntity.Attributes[fields.AutoMergeTag] != null)
                     {
-                        target.Attributes.Add(fields.AutoMergeTag, entAddr.GetAttributeValue<string>(fields.AutoMergeTag));
+                        target.Attributes.Add(fields.AutoMergeTag, preImageEntity.GetAttributeValue<string>(fields.AutoMergeTag));
                     }
 
-                    if (!target.Attributes.Contains(fields.AutoMergeExpressTag) && entAddr.Attributes.Contains(fields.AutoMergeExpressTag) && entAddr.Attributes[fields.AutoMergeExpressTag] != null)
+                    if (!target.Attributes.Contains(fields.AutoMergeExpressTag) && preImageEntity.Attributes.Contains(fields.AutoMergeExpressTag) && preImageEntity.Attributes[fields.AutoMergeExpressTag] != null)
                     {
-                        target.Attributes.Add(fields.AutoMergeExpressTag, entAddr.GetAttributeValue<string>(fields.AutoMergeExpressTag));
+                        target.Attributes.Add(fields.AutoMergeExpressTag, preImageEntity.GetAttributeValue<string>(fields.AutoMergeExpressTag));
                     }
-                    if (!target.Attributes.Contains(fields.AutoMergeMatchType) && entAddr.Attributes.Contains(fields.AutoMergeMatchType) && entAddr.Attributes[fields.AutoMergeMatchType] != null)
+                    if (!target.Attributes.Contains(fields.AutoMergeMatchType) && preImageEntity.Attributes.Contains(fields.AutoMergeMatchType) && preImageEntity.Attributes[fields.AutoMergeMatchType] != null)
                     {
-                        target.Attributes.Add(fields.AutoMergeMatchType, entAddr.GetAttributeValue<string>(fields.AutoMergeMatchType));
+                        target.Attributes.Add(fields.AutoMergeMatchType, preImageEntity.GetAttributeValue<string>(fields.AutoMergeMatchType));
                     }
 
-                    if (!target.Attributes.Contains(fields.AutoMergeRank) && entAddr.Attributes.Contains(fields.AutoMergeRank) && entAddr.Attributes[fields.AutoMergeRank] != null)
+                    if (!target.Attributes.Contains(fields.AutoMergeRank) && preImageEntity.Attributes.Contains(fields.AutoMergeRank) && preImageEntity.Attributes[fields.AutoMergeRank] != null)
                     {
                         // Rank is read as int and the trigger below as bool, which matches how the
                         // checks further down read them.
-                        target.Attributes.Add(fields.AutoMergeRank, entAddr.GetAttributeValue<int>(fields.AutoMergeRank));
+                        target.Attributes.Add(fields.AutoMergeRank, preImageEntity.GetAttributeValue<int>(fields.AutoMergeRank));
                     }
-                    if (!target.Attributes.Contains(fields.AutoMergeTrigger) && entAddr.Attributes.Contains(fields.AutoMergeTrigger) && entAddr.Attributes[fields.AutoMergeTrigger] != null)
+                    if (!target.Attributes.Contains(fields.AutoMergeTrigger) && preImageEntity.Attributes.Contains(fields.AutoMergeTrigger) && preImageEntity.Attributes[fields.AutoMergeTrigger] != null)
                     {
-                        target.Attributes.Add(fields.AutoMergeTrigger, entAddr.GetAttributeValue<bool>(fields.AutoMergeTrigger));
+                        target.Attributes.Add(fields.AutoMergeTrigger, preImageEntity.GetAttributeValue<bool>(fields.AutoMergeTrigger));
                     }
 
                     CommonFields cmfields = new CommonFields();
                     // State code is copied the same way, so the merge call receives the record's
                     // current state even when the update did not change it.
-                    if (!target.Attributes.Contains(cmfields.StateCode) && entAddr.Attributes.Contains(cmfields.StateCode) && entAddr.Attributes[cmfields.StateCode] != null)
+                    if (!target.Attributes.Contains(cmfields.StateCode) && preImageEntity.Attributes.Contains(cmfields.StateCode) && preImageEntity.Attributes[cmfields.StateCode] != null)
                     {
-                        target.Attributes.Add(cmfields.StateCode, entAddr.GetAttributeValue<OptionSetValue>(cmfields.StateCode));
+                        target.Attributes.Add(cmfields.StateCode, preImageEntity.GetAttributeValue<OptionSetValue>(cmfields.StateCode));
                     }
 
                     // Express mode needs both a match type equal to values.AutoMergeExpress and an
@@ -212,14 +212,14 @@ namespace LanroVik.Plugins
                     // semicolon-separated list of field names. Each named field is removed from
                     // all five lists, so "x;y" takes x and y out wherever they appear. Remove on a
                     // name that is not present does nothing.
-                    if (entAddr.Contains("gnb_automergeexpresstag"))
+                    if (preImageEntity.Contains("gnb_automergeexpresstag"))
                     {
 
                         // Any exception in this block is swallowed, so the merge still runs with
                         // the lists as far as they had been trimmed.
                         try
                         {
-                            String[] expressArray = entAddr.GetAttributeValue<string>("gnb_automergeexpresstag").Split(';');
+                            String[] expressArray = preImageEntity.GetAttributeValue<string>("gnb_automergeexpresstag").Split(';');
                             foreach (var express in expressArray)
                             {
                                 FieldListPreservation.Remove(express);

@@ -31,9 +31,9 @@ namespace LanroVik.Plugins
                 if (context.Depth != 1)
                     return;
                 //image for preimage
-                var entAddr = context.PreEntityImages != null && context.PreEntityImages.Contains(preImageAlias) ? context.PreEntityImages[preImageAlias] : null;
+                var preImageEntity = context.PreEntityImages != null && context.PreEntityImages.Contains(preImageAlias) ? context.PreEntityImages[preImageAlias] : null;
 
-                if (entAddr == null || entAddr.Attributes == null) return;
+                if (preImageEntity == null || preImageEntity.Attributes == null) return;
 
                 IOrganizationServiceFactory factory = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
                 IOrganizationService service = factory.CreateOrganizationService(context.UserId);
@@ -58,18 +58,18 @@ namespace LanroVik.Plugins
                         return;
                     // If the pre-image already had the flag set to true, the record was ignored
                     // before and is skipped, so Ignore runs once per switch-on.
-                    if (entAddr.Attributes.Contains(fields.AutoMergeIgnore) && entAddr.GetAttributeValue<bool>(fields.AutoMergeIgnore) && target.GetAttributeValue<bool>(fields.AutoMergeIgnore))
+                    if (preImageEntity.Attributes.Contains(fields.AutoMergeIgnore) && preImageEntity.GetAttributeValue<bool>(fields.AutoMergeIgnore) && target.GetAttributeValue<bool>(fields.AutoMergeIgnore))
                         return;
 
                     // Tag and rank come from the pre-image when the update did not include them,
                     // so Ignore gets the record's current values.
-                    if (!target.Attributes.Contains(fields.AutoMergeTag) && entAddr.Attributes.Contains(fields.AutoMergeTag) && entAddr.Attributes[fields.AutoMergeTag] != null)
+                    if (!target.Attributes.Contains(fields.AutoMergeTag) && preImageEntity.Attributes.Contains(fields.AutoMergeTag) && preImageEntity.Attributes[fields.AutoMergeTag] != null)
                     {
-                        target.Attributes.Add(fields.AutoMergeTag, entAddr.GetAttributeValue<string>(fields.AutoMergeTag));
+                        target.Attributes.Add(fields.AutoMergeTag, preImageEntity.GetAttributeValue<string>(fields.AutoMergeTag));
                     }
-                    if (!target.Attributes.Contains(fields.AutoMergeRank) && entAddr.Attributes.Contains(fields.AutoMergeRank) && entAddr.Attributes[fields.AutoMergeRank] != null)
+                    if (!target.Attributes.Contains(fields.AutoMergeRank) && preImageEntity.Attributes.Contains(fields.AutoMergeRank) && preImageEntity.Attributes[fields.AutoMergeRank] != null)
                     {
-                        target.Attributes.Add(fields.AutoMergeRank, entAddr.GetAttributeValue<int>(fields.AutoMergeRank));
+                        target.Attributes.Add(fields.AutoMergeRank, preImageEntity.GetAttributeValue<int>(fields.AutoMergeRank));
                     }
                     // No configuration is passed here, unlike in the merge plugin.
                     Methods methods = new Methods(service, tracingService, context);

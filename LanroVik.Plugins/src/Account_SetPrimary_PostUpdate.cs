@@ -31,9 +31,9 @@ namespace LanroVik.Plugins
                 if (context.Depth != 1)
                     return;
                 //image for preimage
-                var entAddr = context.PreEntityImages != null && context.PreEntityImages.Contains(preImageAlias) ? context.PreEntityImages[preImageAlias] : null;
+                var preImageEntity = context.PreEntityImages != null && context.PreEntityImages.Contains(preImageAlias) ? context.PreEntityImages[preImageAlias] : null;
 
-                if (entAddr == null || entAddr.Attributes == null) return;
+                if (preImageEntity == null || preImageEntity.Attributes == null) return;
 
                 IOrganizationServiceFactory factory = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
                 IOrganizationService service = factory.CreateOrganizationService(context.UserId);
@@ -49,13 +49,13 @@ namespace LanroVik.Plugins
                     // Because a missing rank is filled from the pre-image, an update that does not
                     // touch the rank ends up with equal old and new values and returns at the
                     // equality check below.
-                    if (!target.Attributes.Contains(fields.AutoMergeRank) && entAddr.Attributes.Contains(fields.AutoMergeRank) && entAddr.Attributes[fields.AutoMergeRank] != null)
+                    if (!target.Attributes.Contains(fields.AutoMergeRank) && preImageEntity.Attributes.Contains(fields.AutoMergeRank) && preImageEntity.Attributes[fields.AutoMergeRank] != null)
                     {
-                        target.Attributes.Add(fields.AutoMergeRank, entAddr.GetAttributeValue<int>(fields.AutoMergeRank));
+                        target.Attributes.Add(fields.AutoMergeRank, preImageEntity.GetAttributeValue<int>(fields.AutoMergeRank));
                     }
-                    if (!target.Attributes.Contains(fields.AutoMergeTag) && entAddr.Attributes.Contains(fields.AutoMergeTag) && entAddr.Attributes[fields.AutoMergeTag] != null)
+                    if (!target.Attributes.Contains(fields.AutoMergeTag) && preImageEntity.Attributes.Contains(fields.AutoMergeTag) && preImageEntity.Attributes[fields.AutoMergeTag] != null)
                     {
-                        target.Attributes.Add(fields.AutoMergeTag, entAddr.GetAttributeValue<string>(fields.AutoMergeTag));
+                        target.Attributes.Add(fields.AutoMergeTag, preImageEntity.GetAttributeValue<string>(fields.AutoMergeTag));
                     }
 
                     if (!target.Attributes.Contains(fields.AutoMergeRank))
@@ -68,15 +68,15 @@ namespace LanroVik.Plugins
                     if (target.GetAttributeValue<int>(fields.AutoMergeRank) != 1)
                         return;
 
-                    if (!entAddr.Attributes.Contains(fields.AutoMergeRank))
+                    if (!preImageEntity.Attributes.Contains(fields.AutoMergeRank))
                         return;
                     // An unchanged rank returns, so the old rank must differ from 1.
-                    if (entAddr.GetAttributeValue<int>(fields.AutoMergeRank) == target.GetAttributeValue<int>(fields.AutoMergeRank))
+                    if (preImageEntity.GetAttributeValue<int>(fields.AutoMergeRank) == target.GetAttributeValue<int>(fields.AutoMergeRank))
                         return;
                     // The old rank is passed as maxRank; for example, a record moving from rank 3
                     // to rank 1 calls ReSort(target, 3). A pre-image rank that is present but null
                     // reads as 0 through GetAttributeValue<int>.
-                    int maxRank = entAddr.GetAttributeValue<int>(fields.AutoMergeRank);
+                    int maxRank = preImageEntity.GetAttributeValue<int>(fields.AutoMergeRank);
                     Methods methods = new Methods(service, tracingService, context);
                     methods.ReSort(target, maxRank);
                 }

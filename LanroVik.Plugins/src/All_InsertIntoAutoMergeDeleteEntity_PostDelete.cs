@@ -31,9 +31,9 @@ namespace LanroVik.Plugins
                 if (context.InputParameters.Contains("Target") && context.InputParameters["Target"] is EntityReference)
                 {
                     var entityReference = (EntityReference)context.InputParameters["Target"];
-                    var misc = new AutoMergeDelete();
-                    var autoMergeDeleteRecord = new Entity(misc.LogicalName);
-                    autoMergeDeleteRecord.Attributes.Add(misc.EntityName, entityReference.LogicalName);
+                    var fields = new AutoMergeDelete();
+                    var autoMergeDeleteRecord = new Entity(fields.LogicalName);
+                    autoMergeDeleteRecord.Attributes.Add(fields.EntityName, entityReference.LogicalName);
 
                     // The metadata request exists only to obtain the object type code, which the
                     // reference does not carry.
@@ -43,10 +43,10 @@ namespace LanroVik.Plugins
 
                     // ObjectTypeCode is a nullable int. If it is empty, .Value throws, and that
                     // exception is wrapped by the general catch.
-                    autoMergeDeleteRecord.Attributes.Add(misc.EntityTypeCode, entityMetadata.EntityMetadata.ObjectTypeCode.Value);
+                    autoMergeDeleteRecord.Attributes.Add(fields.EntityTypeCode, entityMetadata.EntityMetadata.ObjectTypeCode.Value);
                     // The id is stored as its string form rather than as a lookup, because the
                     // referenced record no longer exists.
-                    autoMergeDeleteRecord.Attributes.Add(misc.Guid, entityReference.Id.ToString());
+                    autoMergeDeleteRecord.Attributes.Add(fields.Guid, entityReference.Id.ToString());
 
                     service.Create(autoMergeDeleteRecord);
                 }

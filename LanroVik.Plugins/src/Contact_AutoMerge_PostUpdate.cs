@@ -76,40 +76,40 @@ namespace LanroVik.Plugins
                 if (context.InputParameters.Contains("Target") && context.InputParameters["Target"] is Entity)
                 {
                     Entity entity = (Entity)context.InputParameters["Target"];
-                    var misc = new AutoMergeFields(); // dummy to get field names
+                    var fields = new AutoMergeFields(); // dummy to get field names
                     var common = new CommonValues();
 
                     // search against these fields to see whether the new record exists in the shadow entity
-                    if (!entity.Attributes.Contains(misc.AutoMergeTag) && preImageEntity.Attributes.Contains(misc.AutoMergeTag) && preImageEntity.Attributes[misc.AutoMergeTag] != null)
+                    if (!entity.Attributes.Contains(fields.AutoMergeTag) && preImageEntity.Attributes.Contains(fields.AutoMergeTag) && preImageEntity.Attributes[fields.AutoMergeTag] != null)
                     {
-                        entity.Attributes.Add(misc.AutoMergeTag, preImageEntity.GetAttributeValue<string>(misc.AutoMergeTag));
+                        entity.Attributes.Add(fields.AutoMergeTag, preImageEntity.GetAttributeValue<string>(fields.AutoMergeTag));
                     }
 
                     // The express tag is restored so that express detection below works even when
                     // this update did not change it.
-                    if (!entity.Attributes.Contains(misc.AutoMergeExpressTag) && preImageEntity.Attributes.Contains(misc.AutoMergeExpressTag) && preImageEntity.Attributes[misc.AutoMergeExpressTag] != null)
+                    if (!entity.Attributes.Contains(fields.AutoMergeExpressTag) && preImageEntity.Attributes.Contains(fields.AutoMergeExpressTag) && preImageEntity.Attributes[fields.AutoMergeExpressTag] != null)
                     {
-                        entity.Attributes.Add(misc.AutoMergeExpressTag, preImageEntity.GetAttributeValue<string>(misc.AutoMergeExpressTag));
+                        entity.Attributes.Add(fields.AutoMergeExpressTag, preImageEntity.GetAttributeValue<string>(fields.AutoMergeExpressTag));
                     }
 
                     // The match type is restored for the same reason, since express mode is chosen
                     // from it.
-                    if (!entity.Attributes.Contains(misc.AutoMergeMatchType) && preImageEntity.Attributes.Contains(misc.AutoMergeMatchType) && preImageEntity.Attributes[misc.AutoMergeMatchType] != null)
+                    if (!entity.Attributes.Contains(fields.AutoMergeMatchType) && preImageEntity.Attributes.Contains(fields.AutoMergeMatchType) && preImageEntity.Attributes[fields.AutoMergeMatchType] != null)
                     {
-                        entity.Attributes.Add(misc.AutoMergeMatchType, preImageEntity.GetAttributeValue<string>(misc.AutoMergeMatchType));
+                        entity.Attributes.Add(fields.AutoMergeMatchType, preImageEntity.GetAttributeValue<string>(fields.AutoMergeMatchType));
                     }
 
                     // the rank is already considered in the search query
-                    if (!entity.Attributes.Contains(misc.AutoMergeRank) && preImageEntity.Attributes.Contains(misc.AutoMergeRank) && preImageEntity.Attributes[misc.AutoMergeRank] != null)
+                    if (!entity.Attributes.Contains(fields.AutoMergeRank) && preImageEntity.Attributes.Contains(fields.AutoMergeRank) && preImageEntity.Attributes[fields.AutoMergeRank] != null)
                     {
-                        entity.Attributes.Add(misc.AutoMergeRank, preImageEntity.GetAttributeValue<int>(misc.AutoMergeRank));
+                        entity.Attributes.Add(fields.AutoMergeRank, preImageEntity.GetAttributeValue<int>(fields.AutoMergeRank));
                     }
                     // the trigger is helpful to flip back to automerge when there was a crash
-                    if (!entity.Attributes.Contains(misc.AutoMergeTrigger) && preImageEntity.Attributes.Contains(misc.AutoMergeTrigger) && preImageEntity.Attributes[misc.AutoMergeTrigger] != null)
+                    if (!entity.Attributes.Contains(fields.AutoMergeTrigger) && preImageEntity.Attributes.Contains(fields.AutoMergeTrigger) && preImageEntity.Attributes[fields.AutoMergeTrigger] != null)
                     {
                         // Restoring the trigger means that an update changing only, say, the name
                         // still merges when the pre-image trigger was true.
-                        entity.Attributes.Add(misc.AutoMergeTrigger, preImageEntity.GetAttributeValue<bool>(misc.AutoMergeTrigger));
+                        entity.Attributes.Add(fields.AutoMergeTrigger, preImageEntity.GetAttributeValue<bool>(fields.AutoMergeTrigger));
                     }
 
                     // The instance supplies the state code attribute name.
@@ -118,27 +118,27 @@ namespace LanroVik.Plugins
                     bool express = false;
                     // Express mode needs the match type to equal the express value and the express
                     // tag attribute to be present, even if its value is null.
-                    if (entity.Attributes.Contains(misc.AutoMergeMatchType)
-                        && (entity.GetAttributeValue<string>(misc.AutoMergeMatchType) == common.AutoMergeExpress)
-                        && entity.Attributes.Contains(misc.AutoMergeExpressTag)
+                    if (entity.Attributes.Contains(fields.AutoMergeMatchType)
+                        && (entity.GetAttributeValue<string>(fields.AutoMergeMatchType) == common.AutoMergeExpress)
+                        && entity.Attributes.Contains(fields.AutoMergeExpressTag)
                         )
                         express = true;
 
                     // Rank and trigger are always required, but the tag is required only outside
                     // express mode. For example, an express record with no tag continues, while a
                     // tag-mode record without a tag returns.
-                    if (((!express && !entity.Attributes.Contains(misc.AutoMergeTag)) || !entity.Attributes.Contains(misc.AutoMergeRank)) || !entity.Attributes.Contains(misc.AutoMergeTrigger))
+                    if (((!express && !entity.Attributes.Contains(fields.AutoMergeTag)) || !entity.Attributes.Contains(fields.AutoMergeRank)) || !entity.Attributes.Contains(fields.AutoMergeTrigger))
                     {
                         return;
                     }
                     // The same rule is applied to null values, after presence has been confirmed
                     // above.
-                    if (((!express && entity.Attributes[misc.AutoMergeTag] == null) || entity.Attributes[misc.AutoMergeRank] == null) || entity.Attributes[misc.AutoMergeTrigger] == null)
+                    if (((!express && entity.Attributes[fields.AutoMergeTag] == null) || entity.Attributes[fields.AutoMergeRank] == null) || entity.Attributes[fields.AutoMergeTrigger] == null)
                     {
                         return;
                     }
                     // A trigger that is present but false ends the step without merging.
-                    if (!(entity.GetAttributeValue<bool>(misc.AutoMergeTrigger)))
+                    if (!(entity.GetAttributeValue<bool>(fields.AutoMergeTrigger)))
                     {
                         return;
                     }
@@ -248,8 +248,8 @@ namespace LanroVik.Plugins
                             // Entries are separated by semicolons. For example, "x;y" removes x
                             // and y, and an entry not in the list is ignored by Remove.
                             var autoMergeExpressTag = preImageEntity.GetAttributeValue<string>("gnb_automergeexpresstag").Split(';');
-                            foreach (var unmatchedGuid in autoMergeExpressTag)
-                                preservationFieldList.Remove(unmatchedGuid);
+                            foreach (var expressField in autoMergeExpressTag)
+                                preservationFieldList.Remove(expressField);
                         }
                         catch (Exception)
                         {

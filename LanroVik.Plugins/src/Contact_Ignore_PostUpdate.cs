@@ -38,39 +38,39 @@ namespace LanroVik.Plugins
                 {
                     Entity entity = (Entity)context.InputParameters["Target"];
                     // The instance only supplies attribute logical names.
-                    var misc = new AutoMergeFields(); // dummy to get field names
+                    var fields = new AutoMergeFields(); // dummy to get field names
 
                     // This check and the two below continue only when the update explicitly sets
                     // the flag to true; an omitted, null or false value ends here.
-                    if (!entity.Attributes.Contains(misc.AutoMergeIgnore))
+                    if (!entity.Attributes.Contains(fields.AutoMergeIgnore))
                     {
                         return;
                     }
-                    if (entity.Attributes[misc.AutoMergeIgnore] == null)
+                    if (entity.Attributes[fields.AutoMergeIgnore] == null)
                     {
                         return;
                     }
-                    if (!(entity.GetAttributeValue<bool>(misc.AutoMergeIgnore)))
+                    if (!(entity.GetAttributeValue<bool>(fields.AutoMergeIgnore)))
                     {
                         return;
                     }
                     // The flag must actually change. For example, a pre-image of true and a target
                     // of true returns, while a pre-image that is false or lacks the flag
                     // continues.
-                    if (preImageEntity.Attributes.Contains(misc.AutoMergeIgnore) && preImageEntity.GetAttributeValue<bool>(misc.AutoMergeIgnore) && entity.GetAttributeValue<bool>(misc.AutoMergeIgnore))
+                    if (preImageEntity.Attributes.Contains(fields.AutoMergeIgnore) && preImageEntity.GetAttributeValue<bool>(fields.AutoMergeIgnore) && entity.GetAttributeValue<bool>(fields.AutoMergeIgnore))
                         return; // continue for the other two fields
                                           // we now need to get the last recent status
-                    if (!entity.Attributes.Contains(misc.AutoMergeTag) && preImageEntity.Attributes.Contains(misc.AutoMergeTag) && preImageEntity.Attributes[misc.AutoMergeTag] != null)
+                    if (!entity.Attributes.Contains(fields.AutoMergeTag) && preImageEntity.Attributes.Contains(fields.AutoMergeTag) && preImageEntity.Attributes[fields.AutoMergeTag] != null)
                     {
                         // An update's target carries only the changed attributes, so the tag is
                         // copied from the pre-image. Only the in-memory target given to Ignore is
                         // changed.
-                        entity.Attributes.Add(misc.AutoMergeTag, preImageEntity.GetAttributeValue<string>(misc.AutoMergeTag));
+                        entity.Attributes.Add(fields.AutoMergeTag, preImageEntity.GetAttributeValue<string>(fields.AutoMergeTag));
                     }
-                    if (!entity.Attributes.Contains(misc.AutoMergeRank) && preImageEntity.Attributes.Contains(misc.AutoMergeRank) && preImageEntity.Attributes[misc.AutoMergeRank] != null)
+                    if (!entity.Attributes.Contains(fields.AutoMergeRank) && preImageEntity.Attributes.Contains(fields.AutoMergeRank) && preImageEntity.Attributes[fields.AutoMergeRank] != null)
                     {
                         // The rank is read as an int, which matches how the other steps read it.
-                        entity.Attributes.Add(misc.AutoMergeRank, preImageEntity.GetAttributeValue<int>(misc.AutoMergeRank));
+                        entity.Attributes.Add(fields.AutoMergeRank, preImageEntity.GetAttributeValue<int>(fields.AutoMergeRank));
                     }
 
                     var methods = new Common.Methods(service, tracer, context);

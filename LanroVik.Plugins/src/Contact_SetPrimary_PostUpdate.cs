@@ -36,47 +36,47 @@ namespace LanroVik.Plugins
                 if (context.InputParameters.Contains("Target") && context.InputParameters["Target"] is Entity)
                 {
                     Entity entity = (Entity)context.InputParameters["Target"];
-                    var misc = new AutoMergeFields(); // dummy to get field names
+                    var fields = new AutoMergeFields(); // dummy to get field names
 
                     // Because this fill runs before the checks, an update that does not touch the
                     // rank gets the old rank back. The comparison further down then finds them
                     // equal and returns.
-                    if (!entity.Attributes.Contains(misc.AutoMergeRank) && preImageEntity.Attributes.Contains(misc.AutoMergeRank) && preImageEntity.Attributes[misc.AutoMergeRank] != null)
+                    if (!entity.Attributes.Contains(fields.AutoMergeRank) && preImageEntity.Attributes.Contains(fields.AutoMergeRank) && preImageEntity.Attributes[fields.AutoMergeRank] != null)
                     {
-                        entity.Attributes.Add(misc.AutoMergeRank, preImageEntity.GetAttributeValue<int>(misc.AutoMergeRank));
+                        entity.Attributes.Add(fields.AutoMergeRank, preImageEntity.GetAttributeValue<int>(fields.AutoMergeRank));
                     }
-                    if (!entity.Attributes.Contains(misc.AutoMergeTag) && preImageEntity.Attributes.Contains(misc.AutoMergeTag) && preImageEntity.Attributes[misc.AutoMergeTag] != null)
+                    if (!entity.Attributes.Contains(fields.AutoMergeTag) && preImageEntity.Attributes.Contains(fields.AutoMergeTag) && preImageEntity.Attributes[fields.AutoMergeTag] != null)
                     {
-                        entity.Attributes.Add(misc.AutoMergeTag, preImageEntity.GetAttributeValue<string>(misc.AutoMergeTag));
+                        entity.Attributes.Add(fields.AutoMergeTag, preImageEntity.GetAttributeValue<string>(fields.AutoMergeTag));
                     }
 
                     // check if primary
-                    if (!entity.Attributes.Contains(misc.AutoMergeRank))
+                    if (!entity.Attributes.Contains(fields.AutoMergeRank))
                     {
                         return;
                     }
-                    if (entity.Attributes[misc.AutoMergeRank] == null)
+                    if (entity.Attributes[fields.AutoMergeRank] == null)
                     {
                         return;
                     }
                     // Only a new rank of exactly 1 continues. For example, a change from 3 to 2
                     // returns here.
-                    if (entity.GetAttributeValue<int>(misc.AutoMergeRank) != 1) // it is not the primary
+                    if (entity.GetAttributeValue<int>(fields.AutoMergeRank) != 1) // it is not the primary
                     {
                         return;
                     }
-                    if (!preImageEntity.Attributes.Contains(misc.AutoMergeRank)) // there is no old rank
+                    if (!preImageEntity.Attributes.Contains(fields.AutoMergeRank)) // there is no old rank
                     {
                         return;
                     }
                     // Example: a target rank of 1 with a pre-image rank of 3 continues to ReSort
                     // with oldRank 3, while a pre-image rank of 1 returns.
-                    if (preImageEntity.GetAttributeValue<int>(misc.AutoMergeRank) == entity.GetAttributeValue<int>(misc.AutoMergeRank)) // the old was primary
+                    if (preImageEntity.GetAttributeValue<int>(fields.AutoMergeRank) == entity.GetAttributeValue<int>(fields.AutoMergeRank)) // the old was primary
                     {
                         return;
                     }
                     // we now need to get the last recent status
-                    int oldRank = preImageEntity.GetAttributeValue<int>(misc.AutoMergeRank);
+                    int oldRank = preImageEntity.GetAttributeValue<int>(fields.AutoMergeRank);
 
                     // The context is handed to Methods along with the service and tracer, and
                     // ReSort receives the enriched target.

@@ -87,10 +87,10 @@ namespace AutomergeCWActivities.Library
             string uri = apiURL + "/api/Request/AMRequestTrigger?";
             // WebClient throws WebException on a non-success HTTP status, and that exception
             // reaches the workflow step.
-            var msOut = wc.UploadString(uri, "POST", postData);
+            var responseJson = wc.UploadString(uri, "POST", postData);
 
             AMRequestTriggerResponseModel newResponse = new AMRequestTriggerResponseModel();
-            MemoryStream mStreamOut = new MemoryStream(Encoding.UTF8.GetBytes(msOut));
+            MemoryStream mStreamOut = new MemoryStream(Encoding.UTF8.GetBytes(responseJson));
             DataContractJsonSerializer serializerOut = new DataContractJsonSerializer(newResponse.GetType());
             // The reply is read as JSON with Result and ErrorMessage keys; absent keys keep their
             // defaults, false and null.

@@ -93,7 +93,7 @@ namespace LanroVik.Plugins.Common
          Entity mergeWinner,
                 mergeLoser;
 
-         EntityCollection richtigMergeableRecords;
+         EntityCollection mergeableRecords;
 
          AutoMergeFields autoMergeFields = new AutoMergeFields();
          CommonFields commonFields = new CommonFields();
@@ -151,10 +151,10 @@ namespace LanroVik.Plugins.Common
             {
 
                ///Retrieves all records with the same tag
-               richtigMergeableRecords = RetrieveRecordsWithSameTags(contextEntityName, contextEntityIdName, mergeWinner, columnsToRetrieve, isAMExpress);
+               mergeableRecords = RetrieveRecordsWithSameTags(contextEntityName, contextEntityIdName, mergeWinner, columnsToRetrieve, isAMExpress);
                // A winner exists but has no partners. Its tags are still cleared, and null is
                // passed so the express follow-up only revisits the winner's own former group.
-               if (richtigMergeableRecords == null || richtigMergeableRecords.Entities == null || richtigMergeableRecords.Entities.Count == 0)
+               if (mergeableRecords == null || mergeableRecords.Entities == null || mergeableRecords.Entities.Count == 0)
                {
                   CleanMergeWinnerAutoMergeFields(contextEntityName, contextEntityIdName, ref mergeWinner, null, isAMExpress);
                }
@@ -162,20 +162,20 @@ namespace LanroVik.Plugins.Common
                {
 
                   ///Iterate over the records with the same tag
-                  for (int i = 0; i < richtigMergeableRecords.Entities.Count; i++)
+                  for (int i = 0; i < mergeableRecords.Entities.Count; i++)
                   {
                      // Losers arrive in ascending AutoMergeRank order. mergeWinner is passed by
                      // ref, so a value copied from an earlier loser counts as filled for later
                      // ones. For example, if rank 2 supplies a phone, rank 3's phone is no longer
                      // copied under the merge list.
-                     mergeLoser = richtigMergeableRecords.Entities[i];
+                     mergeLoser = mergeableRecords.Entities[i];
                      ///Merges the from the loser record to the winner record
                      MergeEntities(ref mergeWinner, mergeLoser, mergeFieldArray, appendFieldArray, address1BlockArray, address2BlockArray, address3BlockArray);
                   }
                   // Runs after all merges so that every loser has already been updated and merged;
                   // the loser collection is passed so the express branch can revisit the groups
                   // those losers belonged to.
-                  CleanMergeWinnerAutoMergeFields(contextEntityName, contextEntityIdName, ref mergeWinner, richtigMergeableRecords, isAMExpress);
+                  CleanMergeWinnerAutoMergeFields(contextEntityName, contextEntityIdName, ref mergeWinner, mergeableRecords, isAMExpress);
                }
             }
          }
@@ -785,12 +785,12 @@ namespace LanroVik.Plugins.Common
                         // For example, winner "Rua 1" and loser "Rua 2" (five characters each)
                         // with a separator of length s give 10+s characters. With MaxLength 8 only
                         // the first 8 are kept, so the loser's text is cut first.
-                        string _mergeWinner = mergeWinner[fieldName]?.ToString() + commonValues.VerticalBarWithSpace + mergeLoser[fieldName]?.ToString();
-                        if (_mergeWinner.Length > maxLength)
-                           _mergeWinner = _mergeWinner.Substring(0, maxLength);
+                        string appendedValue = mergeWinner[fieldName]?.ToString() + commonValues.VerticalBarWithSpace + mergeLoser[fieldName]?.ToString();
+                        if (appendedValue.Length > maxLength)
+                           appendedValue = appendedValue.Substring(0, maxLength);
 
-                        mergeWinner[fieldName] = _mergeWinner;
-                        mergeWinnerToUpdate[fieldName] = _mergeWinner;
+                        mergeWinner[fieldName] = appendedValue;
+                        mergeWinnerToUpdate[fieldName] = appendedValue;
                      }
                   }
                }
@@ -1630,31 +1630,31 @@ namespace LanroVik.Plugins.Common
       {
          List<string> columnsToRetrieve = new List<string>();
 
-         List<string> _array1 = new List<string>();
+         List<string> mergeFieldList = new List<string>();
          if (mergeFieldArray != null)
-            _array1 = mergeFieldArray.ToList();
+            mergeFieldList = mergeFieldArray.ToList();
 
-         List<string> _array2 = new List<string>();
+         List<string> appendFieldList = new List<string>();
          if (appendFieldArray != null)
-            _array2 = appendFieldArray.ToList();
+            appendFieldList = appendFieldArray.ToList();
 
-         List<string> _array3 = new List<string>();
+         List<string> address1BlockList = new List<string>();
          if (address1BlockArray != null)
-            _array3 = address1BlockArray.ToList();
+            address1BlockList = address1BlockArray.ToList();
 
-         List<string> _array4 = new List<string>();
+         List<string> address2BlockList = new List<string>();
          if (address2BlockArray != null)
-            _array4 = address2BlockArray.ToList();
+            address2BlockList = address2BlockArray.ToList();
 
-         List<string> _array5 = new List<string>();
+         List<string> address3BlockList = new List<string>();
          if (address3BlockArray != null)
-            _array5 = address3BlockArray.ToList();
+            address3BlockList = address3BlockArray.ToList();
 
-         columnsToRetrieve.AddRange(_array1);
-         columnsToRetrieve.AddRange(_array2);
-         columnsToRetrieve.AddRange(_array3);
-         columnsToRetrieve.AddRange(_array4);
-         columnsToRetrieve.AddRange(_array5);
+         columnsToRetrieve.AddRange(mergeFieldList);
+         columnsToRetrieve.AddRange(appendFieldList);
+         columnsToRetrieve.AddRange(address1BlockList);
+         columnsToRetrieve.AddRange(address2BlockList);
+         columnsToRetrieve.AddRange(address3BlockList);
 
          columnsToRetrieve = columnsToRetrieve.Distinct().ToList();
 
