@@ -65,7 +65,7 @@ namespace LanroVik.Plugins
 					if (listType == null) return;
 					// Only Preservation (1), Address1 (2), Address2 (3) and Address3 (8) lists are
 					// expanded; any other list type is saved untouched.
-					if (listType.Value != 1 && listType.Value != 2 && listType.Value != 3 && listType.Value != 8) return;
+					if (listType.Value != (int)AutoMergeConfiguration.ListTypeEnum.PreservationFieldList && listType.Value != (int)AutoMergeConfiguration.ListTypeEnum.AddressBlock1List && listType.Value != (int)AutoMergeConfiguration.ListTypeEnum.AddressBlock2List && listType.Value != (int)AutoMergeConfiguration.ListTypeEnum.AddressBlock3List) return;
 
 					string fieldList = autoMergeConfiguration.GetAttributeValue<string>(entityConfiguration.FieldList) ?? string.Empty;
 
@@ -96,28 +96,28 @@ namespace LanroVik.Plugins
 
 					switch (listType.Value)
 					{
-						case 1://Preservation
+						case (int)AutoMergeConfiguration.ListTypeEnum.PreservationFieldList:
 							{
 								SetPreservationFieldList(service, autoMergeConfiguration, entityName, fieldList, validForUpdateFieldList, keys);
 
 								break;
 							}
 
-						case 2://Address1
+						case (int)AutoMergeConfiguration.ListTypeEnum.AddressBlock1List:
 							{
 								SetAddressBlock1List(service, autoMergeConfiguration, entityName, fieldList, validForUpdateFieldList, keys);
 
 								break;
 							}
 
-						case 3://Address2
+						case (int)AutoMergeConfiguration.ListTypeEnum.AddressBlock2List:
 							{
 								SetAddressBlock2List(service, autoMergeConfiguration, entityName, fieldList, validForUpdateFieldList, keys);
 
 								break;
 							}
 
-						case 8://Address3
+						case (int)AutoMergeConfiguration.ListTypeEnum.AddressBlock3List:
 							{
 								SetAddressBlock3List(service, autoMergeConfiguration, entityName, fieldList, validForUpdateFieldList, keys);
 

@@ -78,7 +78,7 @@ namespace LanroVik.Plugins
 					if (listType == null) return;
 					// Same list types as on create, plus 10, the exclusion-based preservation
 					// list.
-					if (listType.Value != 1 && listType.Value != 2 && listType.Value != 10 && listType.Value != 3 && listType.Value != 8) return;
+					if (listType.Value != (int)AutoMergeConfiguration.ListTypeEnum.PreservationFieldList && listType.Value != (int)AutoMergeConfiguration.ListTypeEnum.AddressBlock1List && listType.Value != (int)AutoMergeConfiguration.ListTypeEnum.PreversationExclutionFieldList && listType.Value != (int)AutoMergeConfiguration.ListTypeEnum.AddressBlock2List && listType.Value != (int)AutoMergeConfiguration.ListTypeEnum.AddressBlock3List) return;
 
 					string fieldList = autoMergeConfiguration.GetAttributeValue<string>(entityConfiguration.FieldList) ?? string.Empty;
 
@@ -95,7 +95,7 @@ namespace LanroVik.Plugins
 
 						// An explicit list of type 10 continues to the exclusion builder after the
 						// key check; every other type stops here and keeps its text.
-						if (listType.Value != 10)
+						if (listType.Value != (int)AutoMergeConfiguration.ListTypeEnum.PreversationExclutionFieldList)
 							return;
 					}
 
@@ -110,7 +110,7 @@ namespace LanroVik.Plugins
 
 					switch (listType.Value)
 					{
-						case 1://Preservation
+						case (int)AutoMergeConfiguration.ListTypeEnum.PreservationFieldList:
 							{
 								SetPreservationFieldList(service, autoMergeConfiguration, entityName, fieldList, validForUpdateFieldList, keys);
 
@@ -119,27 +119,27 @@ namespace LanroVik.Plugins
 
 						// For type 10, the field list, the updatable fields and the keys are
 						// passed to the shared exclusion helper, which works on the same Target.
-						case 10://PreserveFieldListByExclutionList
+						case (int)AutoMergeConfiguration.ListTypeEnum.PreversationExclutionFieldList:
 							{
 								SetPreservationFieldListByExclutionList(service, autoMergeConfiguration, entityName, fieldList, validForUpdateFieldList, keys);
 								break;
 							}
 
-						case 2://Address1
+						case (int)AutoMergeConfiguration.ListTypeEnum.AddressBlock1List:
 							{
 								SetAddressBlock1List(service, autoMergeConfiguration, entityName, fieldList, validForUpdateFieldList, keys);
 
 								break;
 							}
 
-						case 3://Address2
+						case (int)AutoMergeConfiguration.ListTypeEnum.AddressBlock2List:
 							{
 								SetAddressBlock2List(service, autoMergeConfiguration, entityName, fieldList, validForUpdateFieldList, keys);
 
 								break;
 							}
 
-						case 8://Address3
+						case (int)AutoMergeConfiguration.ListTypeEnum.AddressBlock3List:
 							{
 								SetAddressBlock3List(service, autoMergeConfiguration, entityName, fieldList, validForUpdateFieldList, keys);
 

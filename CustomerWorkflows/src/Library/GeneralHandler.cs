@@ -138,7 +138,7 @@ namespace CustomerWorkflows.Library
                 {
                     // This header line is added only when at least one attribute has a nonzero
                     // count.
-                    response.Messages.Add("List of optionsets and total number of records which has illegal values");
+                    response.Messages.Add(MessageHelper.List);
 
                     foreach (Result result in results)
                     {
@@ -150,7 +150,7 @@ namespace CustomerWorkflows.Library
                 else
                 {
                     // This also covers an entity whose choice fields all hold only defined values.
-                    response.Messages.Add("There is no record to list");
+                    response.Messages.Add(MessageHelper.NoRecord);
                 }
             }
             catch (Exception ex)
@@ -158,7 +158,7 @@ namespace CustomerWorkflows.Library
                 // Any exception from metadata retrieval or querying, including one raised while
                 // iterating a null attribute list, ends the listing. The response then holds
                 // whatever lines were already added, followed by these two.
-                response.Messages.Add("An error occurred: ");
+                response.Messages.Add(MessageHelper.ErrorOccurred);
                 response.Messages.Add(ex.Message);
                 return response;
             }
@@ -187,9 +187,9 @@ namespace CustomerWorkflows.Library
                     // The header and the per-attribute lines are added only after
                     // ClearIllegalValues has returned, so a failure part-way through leaves only
                     // the error lines in the response.
-                    response.Messages.Add("Illegal Values Cleared");
+                    response.Messages.Add(MessageHelper.Cleared);
 
-                    response.Messages.Add("List of optionsets and total number of records which had illegal values");
+                    response.Messages.Add(MessageHelper.ClearedList);
                     foreach (Result result in results)
                     {
                         response.Messages.Add($"{result.OptionSetDisplayName} - {result.TotalIllegalRecords}");
@@ -197,14 +197,14 @@ namespace CustomerWorkflows.Library
                 }
                 else
                 {
-                    response.Messages.Add("There is no record to list");
+                    response.Messages.Add(MessageHelper.NoRecord);
                 }
             }
             catch (Exception ex)
             {
                 // Records updated before the failure are not rolled back; the message reports only
                 // the exception text.
-                response.Messages.Add("An error occurred: ");
+                response.Messages.Add(MessageHelper.ErrorOccurred);
                 response.Messages.Add(ex.Message);
                 return response;
             }
@@ -785,7 +785,7 @@ namespace CustomerWorkflows.Library
 
             // The empty line first ends the row of progress dots left by a previous attribute.
             Console.WriteLine();
-            Console.WriteLine($"Clearing illegal optionset values for {message}");
+            Console.WriteLine(string.Format(MessageHelper.ClearingIllegalOptionsetValue, message));
 
 
             // Each record is processed in turn, and an exception from Update stops the loop,
@@ -799,7 +799,7 @@ namespace CustomerWorkflows.Library
                 toBeUpdated.Id = entity.Id;
                 // Setting the column to null in the update clears the stored value on the server.
                 toBeUpdated.Attributes.Add(picklistAttributeMetadata.SchemaName.ToLower(), null);
-                Console.Write(".");
+                Console.Write(MessageHelper.Dot);
                 // The dot is written before the update is sent, so the dot count can exceed the
                 // number of successful updates by one when an update fails.
                 service.Update(toBeUpdated);
@@ -864,7 +864,7 @@ namespace CustomerWorkflows.Library
             }
 
             Console.WriteLine();
-            Console.WriteLine($"Clearing illegal optionset values for {message}");
+            Console.WriteLine(string.Format(MessageHelper.ClearingIllegalOptionsetValue, message));
 
             foreach (Entity entity in entityList)
             {
@@ -872,7 +872,7 @@ namespace CustomerWorkflows.Library
                 toBeUpdated.LogicalName = entity.LogicalName;
                 toBeUpdated.Id = entity.Id;
                 toBeUpdated.Attributes.Add(stateAttributeMetadata.SchemaName.ToLower(), null);
-                Console.Write(".");
+                Console.Write(MessageHelper.Dot);
                 service.Update(toBeUpdated);
             }
         }
@@ -934,7 +934,7 @@ namespace CustomerWorkflows.Library
             }
 
             Console.WriteLine();
-            Console.WriteLine($"Clearing illegal optionset values for {message}");
+            Console.WriteLine(string.Format(MessageHelper.ClearingIllegalOptionsetValue, message));
 
             foreach (Entity entity in entityList)
             {
@@ -942,7 +942,7 @@ namespace CustomerWorkflows.Library
                 toBeUpdated.LogicalName = entity.LogicalName;
                 toBeUpdated.Id = entity.Id;
                 toBeUpdated.Attributes.Add(statusAttributeMetadata.SchemaName.ToLower(), null);
-                Console.Write(".");
+                Console.Write(MessageHelper.Dot);
                 service.Update(toBeUpdated);
             }
         }

@@ -309,7 +309,7 @@ namespace LanroVik.Plugins.Common
             {
                // Logs loser id, loser AutoMergeRank (0 when it was not read) and winner id, then
                // rethrows the original exception to the outer catch.
-               crmTracing.Trace(string.Format(businessMessageHelper.ReadMessage("UpdatingLoserRecordError"), mergeLoser.Id, mergeLoser.GetAttributeValue<int>(autoMergeFields.AutoMergeRank), mergeWinner.Id) + fieldName);
+               crmTracing.Trace(string.Format(businessMessageHelper.ReadMessage(BusinessMessageHelper.MessageName.UpdatingLoserRecordError), mergeLoser.Id, mergeLoser.GetAttributeValue<int>(autoMergeFields.AutoMergeRank), mergeWinner.Id) + fieldName);
                throw;
             }
             try
@@ -325,7 +325,7 @@ namespace LanroVik.Plugins.Common
             }
             catch
             {
-               crmTracing.Trace(string.Format(businessMessageHelper.ReadMessage("UpdatingWinnerRecordError"), mergeLoser.Id, mergeLoser.GetAttributeValue<int>(autoMergeFields.AutoMergeRank), mergeWinner.Id) + fieldName);
+               crmTracing.Trace(string.Format(businessMessageHelper.ReadMessage(BusinessMessageHelper.MessageName.UpdatingWinnerRecordError), mergeLoser.Id, mergeLoser.GetAttributeValue<int>(autoMergeFields.AutoMergeRank), mergeWinner.Id) + fieldName);
                throw;
             }
             try
@@ -336,7 +336,7 @@ namespace LanroVik.Plugins.Common
             }
             catch
             {
-               crmTracing.Trace(string.Format(businessMessageHelper.ReadMessage("MergingRequestError"), mergeLoser.Id, mergeLoser.GetAttributeValue<int>(autoMergeFields.AutoMergeRank), mergeWinner.Id));
+               crmTracing.Trace(string.Format(businessMessageHelper.ReadMessage(BusinessMessageHelper.MessageName.MergingRequestError), mergeLoser.Id, mergeLoser.GetAttributeValue<int>(autoMergeFields.AutoMergeRank), mergeWinner.Id));
                throw;
             }
 
@@ -1008,7 +1008,7 @@ namespace LanroVik.Plugins.Common
 
          queryExpression.Criteria.AddCondition(autoMergeConfiguration.StateCode, ConditionOperator.Equal, 0);
 
-         queryExpression.Criteria.AddCondition(autoMergeConfiguration.ListType, ConditionOperator.Equal, 4);
+         queryExpression.Criteria.AddCondition(autoMergeConfiguration.ListType, ConditionOperator.Equal, (int)AutoMergeConfiguration.ListTypeEnum.WatchFieldList);
 
          queryExpression.Criteria.AddCondition(autoMergeConfiguration.EntityName, ConditionOperator.Equal, contextEntityName);
 
@@ -1706,7 +1706,7 @@ namespace LanroVik.Plugins.Common
          ConstantHelper constProvider = new ConstantHelper(OrganizationService);
 
          //Fetch view description
-         List<Guid> viewsToDisable = constProvider.ReadMessage("Views");
+         List<Guid> viewsToDisable = constProvider.ReadMessage(ConstantHelper.Elements.Views);
 
 
          //Disable view
@@ -1742,7 +1742,7 @@ namespace LanroVik.Plugins.Common
          {
             FilterOperator = LogicalOperator.And
          };
-         _filterExpression_stateCode.AddCondition(savedQuery.StateCode, ConditionOperator.Equal, 0);
+         _filterExpression_stateCode.AddCondition(savedQuery.StateCode, ConditionOperator.Equal, (int)SavedQueryState.Active);
 
          // The top-level AND joins the id group with the statecode group: id X or id Y, and
          // statecode 0.
@@ -1760,7 +1760,7 @@ namespace LanroVik.Plugins.Common
                SetStateRequest _request = new SetStateRequest
                {
                   EntityMoniker = finding_entity.ToEntityReference(),
-                  State = new OptionSetValue(1),
+                  State = new OptionSetValue((int)SavedQueryState.Inactive),
                   Status = new OptionSetValue(-1)
                };
                OrganizationService.Execute(_request);
@@ -1786,7 +1786,7 @@ namespace LanroVik.Plugins.Common
          {
             FilterOperator = LogicalOperator.And
          };
-         _filterExpression_stateCode.AddCondition(userQuery.StateCode, ConditionOperator.Equal, 0);
+         _filterExpression_stateCode.AddCondition(userQuery.StateCode, ConditionOperator.Equal, (int)UserQueryState.Active);
 
          _queryExpression.Criteria.FilterOperator = LogicalOperator.And;
          _queryExpression.Criteria.AddFilter(_filterExpression);
@@ -1801,7 +1801,7 @@ namespace LanroVik.Plugins.Common
                SetStateRequest _request = new SetStateRequest
                {
                   EntityMoniker = finding_entity.ToEntityReference(),
-                  State = new OptionSetValue(1),
+                  State = new OptionSetValue((int)UserQueryState.Inactive),
                   Status = new OptionSetValue(-1)
                };
                OrganizationService.Execute(_request);
@@ -1831,7 +1831,7 @@ namespace LanroVik.Plugins.Common
             // Excludes the record being saved, so it is never counted as its own duplicate.
             query.Criteria.AddCondition(autoMergeConfigFields.PrimaryField, ConditionOperator.NotEqual, target.Id);
 
-            if (listType.Value != 5)
+            if (listType.Value != (int)AutoMergeConfiguration.ListTypeEnum.LicenseKey)
                 query.Criteria.AddCondition(autoMergeConfigFields.EntityName, ConditionOperator.Equal, entityName);
 
             EntityCollection results = OrganizationService.RetrieveMultiple(query);
@@ -1949,7 +1949,7 @@ namespace LanroVik.Plugins.Common
          //Pegando a lista de exclusão de campos do config
          preservationFieldListQuery.NoLock = true;
 
-         preservationFieldListQuery.Criteria.AddCondition("gnb_listtype", ConditionOperator.Equal, 10);
+         preservationFieldListQuery.Criteria.AddCondition("gnb_listtype", ConditionOperator.Equal, (int)AutoMergeConfiguration.ListTypeEnum.PreversationExclutionFieldList);
          preservationFieldListQuery.Criteria.AddCondition("statecode", ConditionOperator.Equal, 0);
 
          // An empty or null entityName widens the run to every entity's records of this list type.
