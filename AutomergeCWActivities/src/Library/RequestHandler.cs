@@ -78,8 +78,7 @@ namespace AutomergeCWActivities.Library
             var serializer = new DataContractJsonSerializer(typeof(AMRequestTriggerRequestModel));
             var memoryStream = new MemoryStream();
             serializer.WriteObject(memoryStream, requestModel);
-            var json = Encoding.Default.GetString(memoryStream.ToArray());
-            string postData = json;
+            string postData = Encoding.Default.GetString(memoryStream.ToArray());
             WebClient wc = new WebClient();
             wc.Headers[HttpRequestHeader.ContentType] = "application/json";
             // apiURL is used as given and the route is appended directly, so it must be the
@@ -89,9 +88,8 @@ namespace AutomergeCWActivities.Library
             // reaches the workflow step.
             var responseJson = wc.UploadString(uri, "POST", postData);
 
-            AMRequestTriggerResponseModel newResponse = new AMRequestTriggerResponseModel();
             MemoryStream mStreamOut = new MemoryStream(Encoding.UTF8.GetBytes(responseJson));
-            DataContractJsonSerializer serializerOut = new DataContractJsonSerializer(newResponse.GetType());
+            DataContractJsonSerializer serializerOut = new DataContractJsonSerializer(typeof(AMRequestTriggerResponseModel));
             // The reply is read as JSON with Result and ErrorMessage keys; absent keys keep their
             // defaults, false and null.
             return serializerOut.ReadObject(mStreamOut) as AMRequestTriggerResponseModel;
@@ -99,14 +97,12 @@ namespace AutomergeCWActivities.Library
 
         public bool IsAvaiabletoCallApi(string fetchXML, int triggerThresholdNumber, DateTime date)
         {
-            bool result = false;
             fetchXML = FixTheFetchXML(fetchXML, date);
             EntityCollection ec = service.RetrieveMultiple(new FetchExpression(fetchXML));
             int recordCount = ec.Entities.Count;
             // Example: with a threshold of 5, five rows give true and four give false; a threshold
             // of zero or less is always met.
-            result = recordCount >= triggerThresholdNumber;
-            return result;
+            return recordCount >= triggerThresholdNumber;
         }
 
         public string FixTheFetchXML(string fetchXML, DateTime date)

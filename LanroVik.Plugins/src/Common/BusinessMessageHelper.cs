@@ -139,8 +139,7 @@ namespace LanroVik.Plugins.Common
             if (result!=null && result.Entities!=null && result.Entities.Count>0)
             {
 
-                var lcid = result.Entities[0].GetAttributeValue<int>("uilanguageid").ToString();
-                return lcid;
+                return result.Entities[0].GetAttributeValue<int>("uilanguageid").ToString();
             }else
             {
                 return string.Empty;

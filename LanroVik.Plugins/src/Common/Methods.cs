@@ -88,7 +88,6 @@ namespace LanroVik.Plugins.Common
          string[] columnsToRetrieve = GenerateColumns(mergeFieldArray, appendFieldArray, address1BlockArray, address2BlockArray, address3BlockArray);
          // The plugin's primary entity decides which table all the following queries run against.
          string contextEntityName = PluginContext.PrimaryEntityName;
-         Guid contextEntityId = PluginContext.PrimaryEntityId;
 
          Entity mergeWinner,
                 mergeLoser;
@@ -219,8 +218,6 @@ namespace LanroVik.Plugins.Common
 
             MergeRequest mergeRequest = new MergeRequest();
 
-            string previousTag = string.Empty;
-            string previousId = string.Empty;
             // The loser becomes the subordinate and the winner the target of the platform merge;
             // the merge marks the subordinate as merged, which is why every query here filters on
             // Merged equal to false.
@@ -466,8 +463,7 @@ namespace LanroVik.Plugins.Common
          queryExpression.ColumnSet.AddColumns(columnsToRetrieve);
          queryExpression.Orders.Add(orderByRank);
 
-         EntityCollection resultPath = OrganizationService.RetrieveMultiple(queryExpression);
-         return resultPath;
+         return OrganizationService.RetrieveMultiple(queryExpression);
 
       }
 
@@ -537,8 +533,7 @@ namespace LanroVik.Plugins.Common
          queryExpression.ColumnSet.AddColumns(new string[] { autoMergeFields.AutoMergeExpressTag, autoMergeFields.AutoMergeIgnore, autoMergeFields.AutoMergeRank, autoMergeFields.AutoMergeTag, autoMergeFields.AutoMergeTrigger, autoMergeFields.AutoMergeWinnerId });
          queryExpression.Orders.Add(orderByRank);
 
-         EntityCollection resultPath = OrganizationService.RetrieveMultiple(queryExpression);
-         return resultPath;
+         return OrganizationService.RetrieveMultiple(queryExpression);
 
       }
 
@@ -982,8 +977,7 @@ namespace LanroVik.Plugins.Common
             queryExpression.Criteria.AddCondition(autoMergeConfiguration.EntityName, ConditionOperator.Equal, entityName);
          }
 
-         EntityCollection resultPath = OrganizationService.RetrieveMultiple(queryExpression);
-         return resultPath;
+         return OrganizationService.RetrieveMultiple(queryExpression);
       }
 
       /// <summary>
@@ -1014,9 +1008,9 @@ namespace LanroVik.Plugins.Common
 
          queryExpression.TopCount = 1;
 
-         EntityCollection resultPath = OrganizationService.RetrieveMultiple(queryExpression);
+         EntityCollection results = OrganizationService.RetrieveMultiple(queryExpression);
 
-         if (resultPath != null && resultPath.Entities != null && resultPath.Entities.Count > 0)
+         if (results != null && results.Entities != null && results.Entities.Count > 0)
          {
             return true;
          }
@@ -1049,12 +1043,10 @@ namespace LanroVik.Plugins.Common
          {
             if (entity.Contains(autoMergeConfiguration.FieldList) && entity[autoMergeConfiguration.FieldList] != null)
             {
-               List<string> _filedList = new List<string>();
                // Removes every space and splits on commas, dropping empty entries: "name,
                // phone,,email" gives name, phone, email. Lists from several records are
                // concatenated and duplicates are kept.
-               _filedList = entity.GetAttributeValue<string>(autoMergeConfiguration.FieldList).Replace(" ", "").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
-               fieldList.AddRange(_filedList);
+               fieldList.AddRange(entity.GetAttributeValue<string>(autoMergeConfiguration.FieldList).Replace(" ", "").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
             }
          }
 
@@ -1133,11 +1125,11 @@ namespace LanroVik.Plugins.Common
 
          queryExpression.ColumnSet.AddColumns(columnsToRetrieve);
 
-         EntityCollection resultPath = OrganizationService.RetrieveMultiple(queryExpression);
+         EntityCollection results = OrganizationService.RetrieveMultiple(queryExpression);
 
-         if (resultPath != null && resultPath.Entities != null && resultPath.Entities.Count > 0)
+         if (results != null && results.Entities != null && results.Entities.Count > 0)
          {
-            return resultPath.Entities[0];
+            return results.Entities[0];
          }
          else
             return null;
@@ -1153,7 +1145,6 @@ namespace LanroVik.Plugins.Common
       public void ReSort(Entity callerRecord, int previousRank)
       {
          string contextEntityName = PluginContext.PrimaryEntityName;
-         Guid contextEntityId = PluginContext.PrimaryEntityId;
 
          AutoMergeFields autoMergeFields = new AutoMergeFields();
          // Without a rank or a tag on the caller there is no group to renumber.
@@ -1213,17 +1204,17 @@ namespace LanroVik.Plugins.Common
          // Only the automerge fields are needed, because just the rank is checked and written.
          queryExpression.ColumnSet.AddColumns(GenerateColumns());
          queryExpression.AddOrder(autoMergeFields.AutoMergeRank, OrderType.Ascending);
-         EntityCollection resultPath = OrganizationService.RetrieveMultiple(queryExpression);
+         EntityCollection results = OrganizationService.RetrieveMultiple(queryExpression);
 
 
-         if (resultPath == null || resultPath.Entities == null || resultPath.Entities.Count <= 0)
+         if (results == null || results.Entities == null || results.Entities.Count <= 0)
          { }
          else
          {
             // Numbering starts at 2; each record that returned a rank uses the next number in
             // turn.
             int startRankWith = 2;
-            foreach (Entity entity in resultPath.Entities)
+            foreach (Entity entity in results.Entities)
             {
                Entity entityToUpdate = new Entity(entity.LogicalName);
                entityToUpdate.Id = entity.Id;
@@ -1247,7 +1238,6 @@ namespace LanroVik.Plugins.Common
       public void Ignore(Entity callerRecord)
       {
          string contextEntityName = PluginContext.PrimaryEntityName;
-         Guid contextEntityId = PluginContext.PrimaryEntityId;
 
          AutoMergeFields autoMergeFields = new AutoMergeFields();
          if (!callerRecord.Attributes.Contains(autoMergeFields.AutoMergeRank) || (callerRecord.Attributes.Contains(autoMergeFields.AutoMergeRank) && callerRecord.Attributes[autoMergeFields.AutoMergeRank] == null))
@@ -1306,12 +1296,12 @@ namespace LanroVik.Plugins.Common
 
          queryExpression.ColumnSet.AddColumns(GenerateColumns());
          queryExpression.AddOrder(autoMergeFields.AutoMergeRank, OrderType.Ascending);
-         EntityCollection resultPath = OrganizationService.RetrieveMultiple(queryExpression);
+         EntityCollection results = OrganizationService.RetrieveMultiple(queryExpression);
 
 
          // Nobody is left to group with, so the caller is fully released: tag cleared and ignore
          // flag reset.
-         if (resultPath == null || resultPath.Entities == null || resultPath.Entities.Count <= 0)
+         if (results == null || results.Entities == null || results.Entities.Count <= 0)
          {
             Entity entityToUpdate = new Entity(callerRecord.LogicalName);
             entityToUpdate.Id = callerRecord.Id;
@@ -1323,7 +1313,7 @@ namespace LanroVik.Plugins.Common
          {
             // For example, remaining ranks 2, 3 and 5 become 1, 2 and 3.
             int startRankWith = 1;
-            foreach (Entity entity in resultPath.Entities)
+            foreach (Entity entity in results.Entities)
             {
                Entity entityToUpdate = new Entity(entity.LogicalName);
                entityToUpdate.Id = entity.Id;
@@ -1332,7 +1322,7 @@ namespace LanroVik.Plugins.Common
                   entityToUpdate[autoMergeFields.AutoMergeRank] = startRankWith;
                   // A single survivor has no partner, so its tag and ignore flag are cleared along
                   // with its new rank.
-                  if (resultPath.Entities.Count == 1)
+                  if (results.Entities.Count == 1)
                   {
                      entityToUpdate[autoMergeFields.AutoMergeTag] = null;
                      entityToUpdate[autoMergeFields.AutoMergeIgnore] = false;

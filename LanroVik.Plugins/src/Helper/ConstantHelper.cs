@@ -79,8 +79,7 @@ namespace LanroVik.Plugins.Helper
 
         private string RetrieveWebResource()
         {
-            // string.Format with no arguments and no placeholders returns the name unchanged.
-            string name = string.Format(this.WebResourceName);
+            string name = this.WebResourceName;
             QueryExpression query = new QueryExpression
             {
                 EntityName = "webresource",

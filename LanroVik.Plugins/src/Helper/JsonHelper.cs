@@ -12,12 +12,9 @@ namespace LanroVik.Plugins.Helper
     {
         public static T Deserialize<T>(string json)
         {
-            // T needs a public parameterless constructor; the instance serves only to supply its
-            // runtime type to the serializer.
-            T jsonObject = (T)System.Activator.CreateInstance(typeof(T));
             using (MemoryStream ms = new MemoryStream(Encoding.Unicode.GetBytes(json)))
             {
-                DataContractJsonSerializer serializer = new DataContractJsonSerializer(jsonObject.GetType());
+                DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(T));
                 return (T)serializer.ReadObject(ms);
             }
         }
