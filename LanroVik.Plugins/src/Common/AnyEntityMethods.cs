@@ -508,7 +508,7 @@ namespace LanroVik.Plugins.Common
             {
                 // Associating with the winner comes first. If the disassociate then fails, the
                 // partner stays linked to both records instead of losing its link.
-                AssociateRequest request1 = new AssociateRequest()
+                AssociateRequest associateRequest = new AssociateRequest()
                 {
                     Target = new EntityReference(manyToManyRecord.Winner.LogicalName, manyToManyRecord.Winner.Id),
                     RelatedEntities =
@@ -516,10 +516,10 @@ namespace LanroVik.Plugins.Common
                     Relationship = new Relationship(manyToManyRecord.RelationshipName)
 
                 };
-                OrganizationService.Execute(request1);
+                OrganizationService.Execute(associateRequest);
 
                 // Removes the same partner from the loser only after the winner link was created.
-                DisassociateRequest request2 = new DisassociateRequest()
+                DisassociateRequest disassociateRequest = new DisassociateRequest()
                 {
                     Target = new EntityReference(manyToManyRecord.Loser.LogicalName, manyToManyRecord.Loser.Id),
                     RelatedEntities =
@@ -527,7 +527,7 @@ namespace LanroVik.Plugins.Common
                     Relationship = new Relationship(manyToManyRecord.RelationshipName)
 
                 };
-                OrganizationService.Execute(request2);
+                OrganizationService.Execute(disassociateRequest);
             }
             catch (Exception ex)
             {
@@ -651,13 +651,13 @@ namespace LanroVik.Plugins.Common
 
             // Keeps the winner out of its own loser list; the key is compared as a string of the
             // Guid.
-            ConditionExpression idMergeWinner1 = new ConditionExpression
+            ConditionExpression winnerExclusionCondition = new ConditionExpression
             {
                 AttributeName = contextEntityIdName,
                 Operator = ConditionOperator.NotEqual,
                 Values = { mergeWinner.Id.ToString() }
             };
-            query.Criteria.AddCondition(idMergeWinner1);
+            query.Criteria.AddCondition(winnerExclusionCondition);
 
             // Which tag is matched follows the mode, using the winner's value for it;
             // CopyFieldsAndMerge found the winner by the same tag, so it is set.
@@ -703,9 +703,7 @@ namespace LanroVik.Plugins.Common
             query.ColumnSet.AddColumns(columnsToRetrieve);
             query.Orders.Add(autoMergeRankOrder);
 
-            EntityCollection recordsWithSameTags = OrganizationService.RetrieveMultiple(query);
-
-            return recordsWithSameTags;
+            return OrganizationService.RetrieveMultiple(query);
         }
 
         /// <summary>
@@ -734,13 +732,13 @@ namespace LanroVik.Plugins.Common
             // list of three ids adds three conditions that all must hold.
             foreach (var exItem in ExcludeIdList)
             {
-                ConditionExpression idDefinedWinner1 = new ConditionExpression
+                ConditionExpression idExclusionCondition = new ConditionExpression
                 {
                     AttributeName = contextEntityIdName,
                     Operator = ConditionOperator.NotEqual,
                     Values = { exItem.ToString() }
                 };
-                query.Criteria.AddCondition(idDefinedWinner1);
+                query.Criteria.AddCondition(idExclusionCondition);
             }
 
             // This overload always matches the normal tag, never the express tag.
@@ -772,9 +770,7 @@ namespace LanroVik.Plugins.Common
             query.ColumnSet.AddColumns(autoMergeFields.AutoMergeExpressTag, autoMergeFields.AutoMergeIgnore, autoMergeFields.AutoMergeRank, autoMergeFields.AutoMergeTag, autoMergeFields.AutoMergeTrigger, autoMergeFields.AutoMergeWinnerId);
             query.Orders.Add(autoMergeRankOrder);
 
-            EntityCollection recordsWithSameTags = OrganizationService.RetrieveMultiple(query);
-
-            return recordsWithSameTags;
+            return OrganizationService.RetrieveMultiple(query);
         }
 
 
@@ -819,15 +815,15 @@ namespace LanroVik.Plugins.Common
             if (isAMExpress)
             {
                 // The winner and all losers just merged are gathered here to be excluded from the
-                // leftover queries. The list holds ids to keep out despite its name.
-                List<Guid> includeIdList = new List<Guid>();
-                includeIdList.Add(mergeWinner.Id);
+                // leftover queries.
+                List<Guid> excludeIdList = new List<Guid>();
+                excludeIdList.Add(mergeWinner.Id);
 
                 if (recordsWithSameTag != null)
                 {
                     foreach (var item in recordsWithSameTag.Entities)
                     {
-                        includeIdList.Add(item.Id);
+                        excludeIdList.Add(item.Id);
                     }
                 }
 
@@ -835,7 +831,7 @@ namespace LanroVik.Plugins.Common
                 if (!string.IsNullOrEmpty(oldAutoMergeTagValue))
                 {
 
-                    var recordsLeftWithSameTags = RetrieveRecordsWithSameTags(contextEntityName, contextEntityIdName, oldAutoMergeTagValue, includeIdList);
+                    var recordsLeftWithSameTags = RetrieveRecordsWithSameTags(contextEntityName, contextEntityIdName, oldAutoMergeTagValue, excludeIdList);
                     if (recordsLeftWithSameTags != null && recordsLeftWithSameTags.Entities != null && recordsLeftWithSameTags.Entities.Count > 0)
                     {
                         AdjustRecordsLeftWithSameTags(recordsLeftWithSameTags);
@@ -863,7 +859,7 @@ namespace LanroVik.Plugins.Common
                             }
                             tagsTraced.Add(item.GetAttributeValue<string>(autoMergeFields.AutoMergeTag));
 
-                            var recordsLeftWithSameTags = RetrieveRecordsWithSameTags(contextEntityName, contextEntityIdName, item.GetAttributeValue<string>(autoMergeFields.AutoMergeTag), includeIdList);
+                            var recordsLeftWithSameTags = RetrieveRecordsWithSameTags(contextEntityName, contextEntityIdName, item.GetAttributeValue<string>(autoMergeFields.AutoMergeTag), excludeIdList);
                             if (recordsLeftWithSameTags != null && recordsLeftWithSameTags.Entities != null && recordsLeftWithSameTags.Entities.Count > 0)
                             {
                                 AdjustRecordsLeftWithSameTags(recordsLeftWithSameTags);
@@ -1066,16 +1062,16 @@ namespace LanroVik.Plugins.Common
         private void MergingForAddressBlock1FieldList(ref Entity mergeWinner, ref Entity mergeLoser, ref Entity mergeWinnerToUpdate, string[] addressBlock1Array)
         {
             string tempAttrName = string.Empty;
-            string address1_Line1 = string.Empty;
+            string controlFieldName = string.Empty;
 
             // A null or empty array means no first-block address is configured.
             if (addressBlock1Array != null && addressBlock1Array.Length > 0)
             {
                 // The gate field decides for the whole block. Once it is filled on the winner,
                 // later losers cannot replace any part of this block.
-                address1_Line1 = addressBlock1Array[0];
+                controlFieldName = addressBlock1Array[0];
                 //loser needs the value and winner address needs to be empty (if its null)
-                if (mergeLoser.Contains(address1_Line1) && mergeLoser.Attributes[address1_Line1] != null && (!(mergeWinner.Contains(address1_Line1)) || (mergeWinner.Contains(address1_Line1) && mergeWinner.Attributes[address1_Line1] == null)))
+                if (mergeLoser.Contains(controlFieldName) && mergeLoser.Attributes[controlFieldName] != null && (!(mergeWinner.Contains(controlFieldName)) || (mergeWinner.Contains(controlFieldName) && mergeWinner.Attributes[controlFieldName] == null)))
                 {
                     // For example, with block [line1, city, postcode], a winner with city "X" and
                     // no line1, and a loser with line1 "L", postcode "P" and no city: the winner
@@ -1127,13 +1123,13 @@ namespace LanroVik.Plugins.Common
         private void MergingForAddressBlock2FieldList(ref Entity mergeWinner, ref Entity mergeLoser, ref Entity mergeWinnerToUpdate, string[] addressBlock2Array)
         {
             string tempAttrName = string.Empty;
-            string address1_Line1 = string.Empty;
+            string controlFieldName = string.Empty;
 
             if (addressBlock2Array != null && addressBlock2Array.Length > 0)
             {
-                address1_Line1 = addressBlock2Array[0];
+                controlFieldName = addressBlock2Array[0];
                 //loser needs the value and winner address needs to be empty (if its null)
-                if (mergeLoser.Contains(address1_Line1) && mergeLoser.Attributes[address1_Line1] != null && (!(mergeWinner.Contains(address1_Line1)) || (mergeWinner.Contains(address1_Line1) && mergeWinner.Attributes[address1_Line1] == null)))
+                if (mergeLoser.Contains(controlFieldName) && mergeLoser.Attributes[controlFieldName] != null && (!(mergeWinner.Contains(controlFieldName)) || (mergeWinner.Contains(controlFieldName) && mergeWinner.Attributes[controlFieldName] == null)))
                 {
                     for (int i = 0; i < addressBlock2Array.Length; i++)
                     {
@@ -1176,13 +1172,13 @@ namespace LanroVik.Plugins.Common
         private void MergingForAddressBlock3FieldList(ref Entity mergeWinner, ref Entity mergeLoser, ref Entity mergeWinnerToUpdate, string[] addressBlock3Array)
         {
             string tempAttrName = string.Empty;
-            string address1_Line1 = string.Empty;
+            string controlFieldName = string.Empty;
 
             if (addressBlock3Array != null && addressBlock3Array.Length > 0)
             {
-                address1_Line1 = addressBlock3Array[0];
+                controlFieldName = addressBlock3Array[0];
                 //loser needs the value and winner address needs to be empty (if its null)
-                if (mergeLoser.Contains(address1_Line1) && mergeLoser.Attributes[address1_Line1] != null && (!(mergeWinner.Contains(address1_Line1)) || (mergeWinner.Contains(address1_Line1) && mergeWinner.Attributes[address1_Line1] == null)))
+                if (mergeLoser.Contains(controlFieldName) && mergeLoser.Attributes[controlFieldName] != null && (!(mergeWinner.Contains(controlFieldName)) || (mergeWinner.Contains(controlFieldName) && mergeWinner.Attributes[controlFieldName] == null)))
                 {
                     for (int i = 0; i < addressBlock3Array.Length; i++)
                     {
@@ -1241,9 +1237,7 @@ namespace LanroVik.Plugins.Common
             }
 
             //AutoMergeConfiguration.FieldListType should be merge , append, address1, address2s, or address3s
-            EntityCollection autoMergeFieldListCollection = OrganizationService.RetrieveMultiple(query);
-
-            return autoMergeFieldListCollection;
+            return OrganizationService.RetrieveMultiple(query);
         }
 
         /// <summary>
@@ -1293,12 +1287,10 @@ namespace LanroVik.Plugins.Common
                 {
                     if (listItem.Contains(autoMergeConfiguration.FieldList) && listItem[autoMergeConfiguration.FieldList] != null)
                     {
-                        List<string> splittedList = new List<string>();
                         // All spaces are removed before splitting and empty pieces are dropped.
                         // For example, "name, telephone1,,email" gives name, telephone1, email.
                         // Duplicates across rows are kept.
-                        splittedList = listItem.GetAttributeValue<string>(autoMergeConfiguration.FieldList).Replace(" ", "").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
-                        addingList.AddRange(splittedList);
+                        addingList.AddRange(listItem.GetAttributeValue<string>(autoMergeConfiguration.FieldList).Replace(" ", "").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
                     }
                 }
                 return addingList;
@@ -1614,15 +1606,15 @@ namespace LanroVik.Plugins.Common
 
             }
 
-            Entity updateIgnoredEntity1 = new Entity(callerRecord.LogicalName)
+            Entity callerToUpdate = new Entity(callerRecord.LogicalName)
             {
                 Id = callerRecord.Id
             };
 
             // The caller keeps its ignore flag here and loses only its tag, so it drops out of the
             // group's queries.
-            updateIgnoredEntity1.Attributes[autoMergeFields.AutoMergeTag] = null;
-            OrganizationService.Update(updateIgnoredEntity1);
+            callerToUpdate.Attributes[autoMergeFields.AutoMergeTag] = null;
+            OrganizationService.Update(callerToUpdate);
         }
 
         /// <summary>
@@ -1930,8 +1922,8 @@ namespace LanroVik.Plugins.Common
             // Every public field of AutoMergeFields is read by reflection and cast to string, so a
             // field added to that class joins every query automatically, and it must hold a
             // string.
-            var fieldNames = autoMergeFields.GetType();
-            var fields = fieldNames.GetFields();
+            var fieldsType = autoMergeFields.GetType();
+            var fields = fieldsType.GetFields();
             foreach (var field in fields)
             {
                 // Auto-merge fields come after the configured ones, and the second Distinct drops
@@ -1952,8 +1944,8 @@ namespace LanroVik.Plugins.Common
             List<string> returnList = new List<string>();
 
             AutoMergeFields autoMergeFields = new AutoMergeFields();
-            var fieldNames = autoMergeFields.GetType();
-            var fields = fieldNames.GetFields();
+            var fieldsType = autoMergeFields.GetType();
+            var fields = fieldsType.GetFields();
             foreach (var field in fields)
             {
                 returnList.Add((string)field.GetValue(autoMergeFields));
@@ -2070,7 +2062,7 @@ namespace LanroVik.Plugins.Common
                 WorkflowId = pluginParameter.WorkflowId,
                 EntityId = target.Id
             };
-            var runWorkflowResponse = (ExecuteWorkflowResponse)OrganizationService.Execute(runWorkflowRequest);
+            OrganizationService.Execute(runWorkflowRequest);
         }
 
         public void MergeLoserRelationsToWinner(Entity loserRecord, Entity winnerRecord)
