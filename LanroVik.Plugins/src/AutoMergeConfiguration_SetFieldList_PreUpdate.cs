@@ -345,8 +345,6 @@ namespace LanroVik.Plugins
 		/// </summary>
 		public int GetCountOfConfigurationRecord(IOrganizationService organizationService, AutoMergeConfiguration.ListTypeEnum listType, string entityName)
 		{
-			int count = 0;
-
 			QueryExpression queryExpression = new QueryExpression("gnb_automergefieldlist");
 			// NoLock reads without taking shared locks, so a record still being written by another
 			// transaction may or may not be counted.
@@ -359,9 +357,7 @@ namespace LanroVik.Plugins
 			// number.
 			queryExpression.Criteria.AddCondition("gnb_listtype", ConditionOperator.Equal, (int)listType);
 
-			count = organizationService.RetrieveMultiple(queryExpression).Entities.Count;
-
-			return count;
+			return organizationService.RetrieveMultiple(queryExpression).Entities.Count;
 		}
 
 		/// <summary>

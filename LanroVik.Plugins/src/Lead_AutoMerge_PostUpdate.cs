@@ -140,22 +140,22 @@ namespace LanroVik.Plugins
                     }
 
                     // The express flag changes both the checks below and the way Methods merges.
-                    bool deMergeExpressMatch = false;
+                    bool isExpress = false;
 
                     // Express case: match type equals values.AutoMergeExpress and an express tag
                     // is present, either in the update or copied from the pre-image.
                     if (entity.Attributes.Contains(fields.AutoMergeMatchType) && entity.GetAttributeValue<string>(fields.AutoMergeMatchType) == values.AutoMergeExpress && entity.Attributes.Contains(fields.AutoMergeExpressTag))
-                        deMergeExpressMatch = true;
+                        isExpress = true;
 
                     //Check whether if we have to remove the lead from the original Auto Merge record in case if Auto Merge Tag or Auto Merge Rank is changed manually.
-                    if (!deMergeExpressMatch && !entity.Attributes.Contains(fields.AutoMergeTag) || !entity.Attributes.Contains(fields.AutoMergeRank) || !entity.Attributes.Contains(fields.AutoMergeTrigger))
+                    if (!isExpress && !entity.Attributes.Contains(fields.AutoMergeTag) || !entity.Attributes.Contains(fields.AutoMergeRank) || !entity.Attributes.Contains(fields.AutoMergeTrigger))
                     {
                         return;
                     }
 
                     // The same grouping holds for null values: the express flag excuses only a
                     // null tag.
-                    if (!deMergeExpressMatch && entity.Attributes[fields.AutoMergeTag] == null || entity.Attributes[fields.AutoMergeRank] == null || entity.Attributes[fields.AutoMergeTrigger] == null)
+                    if (!isExpress && entity.Attributes[fields.AutoMergeTag] == null || entity.Attributes[fields.AutoMergeRank] == null || entity.Attributes[fields.AutoMergeTrigger] == null)
                     {
                         return;
                     }
@@ -266,7 +266,7 @@ namespace LanroVik.Plugins
                     }
 
                     // The pruned lists go to Methods as arrays, together with the express flag.
-                    method.CopyFieldsAndMerge(entity, list.ToArray(), appendList.ToArray(), addressblock1List.ToArray(), addressblock2List.ToArray(), addressblock3List.ToArray(), deMergeExpressMatch);
+                    method.CopyFieldsAndMerge(entity, list.ToArray(), appendList.ToArray(), addressblock1List.ToArray(), addressblock2List.ToArray(), addressblock3List.ToArray(), isExpress);
                 }
             }
             catch (InvalidPluginExecutionException)
